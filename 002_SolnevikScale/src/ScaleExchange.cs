@@ -211,12 +211,12 @@ public static partial class ScaleExchange
 		return catalogue.Items.Select(item=>
 		{
 			if(!index.TryGetValue(item.LfCode,out var row))
-				return new ScalePreview(item,null,item.Price,"","Такого LFCode нет в подключённой кассе.",false);
+				return new ScalePreview(item,"",item.Price,"","Такого LFCode нет в подключённой кассе.",false);
 			if(row["Code"]?.ToString()!=item.Code)
-				return new ScalePreview(item,row,Number(row,"UnitPrice"),Name(row),"LFCode уже занят другим кодом.",false);
+				return new ScalePreview(item,Name(row),Number(row,"UnitPrice"),Hash(row),"LFCode уже занят другим кодом.",false);
 			int before=Number(row,"UnitPrice");
 			// The name comes from the scale, so under protocol 1 only the price can differ.
-			return new ScalePreview(item with{Name=Name(row)},row,before,Name(row),before==item.Price?"":"Цена отличается от весов.",true);
+			return new ScalePreview(item with{Name=Name(row)},Name(row),before,Hash(row),before==item.Price?"":"Цена отличается от весов.",true);
 		}).ToArray();
 	}
 	public static ScaleResult Apply(IScaleTransport transport, ScaleCatalogue catalogue,ScalePreview[] approved,

@@ -165,6 +165,9 @@ public static class ScaleNetworkAccess
         }
     }
 
+    /// Reads the device identity only when called, for callers that check it before and after an exchange.
+    public static void RequireIdentity(string expected, Func<string> actual) => RequireIdentity(expected, actual());
+
     public static void RequireIdentity(string expected, string actual)
     {
         // An invalid stored identity fails as well, so a missing or malformed expected MAC can
