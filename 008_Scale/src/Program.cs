@@ -118,7 +118,7 @@ internal static class Program
     }
 }
 
-internal sealed class RongtaDriver : IScaleTransport
+internal sealed class RongtaDriver : IScaleTransport, IDisposable
 {
     [DllImport("kernel32.dll")]
     private static extern uint GetACP();
@@ -268,3 +268,11 @@ internal sealed class RongtaDriver : IScaleTransport
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] private delegate int Download(int id, IntPtr json, int packet);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] private delegate int LoadIni(IntPtr file);
 }
+
+/// <summary>The desktop's one-shot request on stdin; it writes the catalogue as "current".</summary>
+internal sealed record Request(string Action, string Address, string DriverDirectory, string? HardwareAddress, string BackupDirectory,
+    [property: System.Text.Json.Serialization.JsonPropertyName("current")] ScaleCatalogue? Catalogue, ScalePreview[]? Approved, int? LabelId);
+
+/// <summary>The one JSON answer on stdout, read by the desktop as its WorkerResponse.</summary>
+internal sealed record Response(bool Ok, string Message, ScalePreview[]? Preview = null, ScaleResult? Result = null,
+    int? WeightMilli = null, string? Stage = null, ScaleInventoryRow[]? Inventory = null);

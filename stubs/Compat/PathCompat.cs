@@ -1,8 +1,8 @@
 // Stand-in for Path.IsPathFullyQualified, which net48 lacks: Windows rules on Windows (drive and
 // separator, or a \\ or \\?\ prefix), otherwise a path rooted at /.
-using System.IO;
 
-namespace Solnevik;
+
+namespace System.IO;
 
 internal static class PathCompat
 {

@@ -2,28 +2,36 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Solnevik.Scale;
+using Xunit;
 
 namespace Solnevik.Tests;
+
+/// <summary>Weight sessions block pool threads while their replies complete on others, so the classes that weigh run one at a time.</summary>
+[CollectionDefinition("weighing")]
+public sealed class Weighing;
 
 /// <summary>A fake PV2 scale on 127.0.0.1: answers connect queries and weight queries with the current weight.</summary>
 internal sealed class Pv2Responder : IDisposable
 {
     private readonly UdpClient socket = new(new IPEndPoint(IPAddress.Loopback, 0));
-    private readonly CancellationTokenSource stop = new();
     public string Weight = "0001.250";
     public bool Garbled;
     public IPEndPoint EndPoint => (IPEndPoint)socket.Client.LocalEndPoint!;
 
-    public Pv2Responder() => _ = Task.Run(Serve);
+    public Pv2Responder() => new Thread(Serve) { IsBackground = true }.Start();
 
-    private async Task Serve()
+    // A thread of its own: the sessions under test block pool threads while they wait for replies.
+    private void Serve()
     {
-        while (!stop.IsCancellationRequested)
+        while (true)
         {
-            UdpReceiveResult query;
-            try { query = await socket.ReceiveAsync(); } catch { return; }
+            byte[] query;
+            IPEndPoint from = new(IPAddress.Any, 0);
+            try { query = socket.Receive(ref from); }
+            catch (SocketException) { continue; } // an ICMP error from a session that already closed
+            catch (ObjectDisposedException) { return; }
             byte[] reply;
-            if (query.Buffer[0] == 0x0e && query.Buffer[1] == 1)
+            if (query[0] == 0x0e && query[1] == 1)
             {
                 reply = new byte[261];
                 new byte[] { 0x0e, 1, 0 }.CopyTo(reply, 0);
@@ -31,9 +39,9 @@ internal sealed class Pv2Responder : IDisposable
                 int sum = reply.Take(259).Sum(b => b);
                 reply[259] = (byte)sum; reply[260] = (byte)(sum >> 8);
             }
-            else if (query.Buffer[0] == 0xd2) reply = Packet(Garbled ? "00x1.250" : Weight);
+            else if (query[0] == 0xd2) reply = Packet(Garbled ? "00x1.250" : Weight);
             else continue;
-            await socket.SendAsync(reply, reply.Length, query.RemoteEndPoint);
+            socket.Send(reply, reply.Length, from);
         }
     }
 
@@ -47,5 +55,5 @@ internal sealed class Pv2Responder : IDisposable
         return packet;
     }
 
-    public void Dispose() { stop.Cancel(); socket.Dispose(); }
+    public void Dispose() => socket.Dispose();
 }
