@@ -47,7 +47,7 @@ public sealed class UpdateClient : IDisposable
         using var response = await client.GetAsync(new Uri(Release.Origin, "windows/release"),
             HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         if (response.StatusCode != HttpStatusCode.OK) throw new HttpRequestException("Выпуск недоступен");
-        await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+        using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
         using var bytes = new MemoryStream();
         var chunk = new byte[4096];
         while (await stream.ReadAsync(chunk, timeout.Token) is int n and > 0)
@@ -72,10 +72,10 @@ public sealed class UpdateClient : IDisposable
             // A missing length is allowed and checked while reading; a declared zero or oversize
             // length fails before a file is created.
             if (total is > MaxBytes or 0) throw new InvalidDataException("Неверный размер установщика");
-            await using var stream = await response.Content.ReadAsStreamAsync(token);
+            using var stream = await response.Content.ReadAsStreamAsync(token);
             // CreateNew fails if the file already exists, so an earlier download is never
             // overwritten or appended to.
-            await using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var buffer = new byte[65536];
             long size = 0;
