@@ -39,7 +39,7 @@ public sealed class Agent
         {
         while (!stop.IsCancellationRequested)
         {
-            var device = agentState.Device;
+            var device = agentState.LoadDevice();
             if (device == null) { Status = "не привязано"; await Pause(NotPairedPause, stop); continue; }
             if (device.State is "revoked" or "disabled") { Status = device.State == "revoked" ? "устройство отключено" : "выключено"; await Pause(RevokedPause, stop); continue; }
             // Captures the device's revocation stamp now, so a pause ends early as soon as

@@ -21,13 +21,14 @@ public sealed class AgentState
 
     public sealed record Device(
         string DeviceId, string Token, string BusinessId, string ShopId,
-        string ShopName, string Name, string Server);
+        string ShopName, string Name, string Server, string State = "active", DateTime? TokenRevokedAt = null);
 
     public Device? LoadDevice()
     {
         // An unreadable, unprotectable or corrupt record counts as not paired, so the Agent would
         // pair again.
-        try { return File.Exists(TokenFile) ? JsonSerializer.Deserialize<Device>(protector.Unprotect(File.ReadAllBytes(TokenFile)), Protocol.Json) : null; }
+        // The record carries the file's stamp, so the Agent sees a later re-pairing as a change.
+        try { return File.Exists(TokenFile) ? JsonSerializer.Deserialize<Device>(protector.Unprotect(File.ReadAllBytes(TokenFile)), Protocol.Json) is { } device ? device with { TokenRevokedAt = DeviceChangedAt } : null : null; }
         catch (Exception) { return null; }
     }
 

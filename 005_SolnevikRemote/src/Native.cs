@@ -130,7 +130,7 @@ internal static class Native
         var size = 0;
         // This first call passes no buffer and only reports the required size. Its error result is
         // expected and ignored.
-        GetIpForwardTable(nint.Zero, ref size, true);
+        GetIpForwardTable(IntPtr.Zero, ref size, true);
         var table = Table(buffer => GetIpForwardTable(buffer, ref size, true),
             ref size);
         try
@@ -164,7 +164,7 @@ internal static class Native
         var size = 0;
         // A size of 0 means there is no table to read, so an empty list is returned without
         // allocating.
-        GetIpNetTable(nint.Zero, ref size, true);
+        GetIpNetTable(IntPtr.Zero, ref size, true);
         if (size == 0)
         {
             return [];
@@ -272,8 +272,8 @@ internal static class Native
     internal static List<PnpDevice> PresentDevices()
     {
         var set = SetupDiGetClassDevs(
-            nint.Zero, null!, nint.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
-        if (set == new nint(-1))
+            IntPtr.Zero, null!, IntPtr.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
+        if (set == new IntPtr(-1))
         {
             throw new Win32Exception();
         }
@@ -493,11 +493,11 @@ internal static class Native
             // unprotect the result. Unprotecting needs no scope flag because the scope is stored
             // in the blob. UI_FORBIDDEN makes the call fail instead of prompting.
             var ok = protect
-                ? CryptProtectData(ref input, "Solnevik Remote", nint.Zero, nint.Zero,
-                    nint.Zero, CRYPTPROTECT_UI_FORBIDDEN | CRYPTPROTECT_LOCAL_MACHINE,
+                ? CryptProtectData(ref input, "Solnevik Remote", IntPtr.Zero, IntPtr.Zero,
+                    IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN | CRYPTPROTECT_LOCAL_MACHINE,
                     out var output)
-                : CryptUnprotectData(ref input, nint.Zero, nint.Zero, nint.Zero,
-                    nint.Zero, CRYPTPROTECT_UI_FORBIDDEN, out output);
+                : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
+                    IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, out output);
             if (!ok)
             {
                 throw new Win32Exception();

@@ -6,10 +6,6 @@ using Xunit;
 
 namespace Solnevik.Tests;
 
-/// <summary>Weight sessions block pool threads while their replies complete on others, so the classes that weigh run one at a time.</summary>
-[CollectionDefinition("weighing")]
-public sealed class Weighing;
-
 /// <summary>A fake PV2 scale on 127.0.0.1: answers connect queries and weight queries with the current weight.</summary>
 internal sealed class Pv2Responder : IDisposable
 {

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace Solnevik.Tests;
 
-[Collection("weighing")]
 public class ScaleTests
 {
     /// <summary>Scale rows by LFCode; records reads, writes by batch and backups in one log.</summary>

@@ -9,7 +9,6 @@ using Xunit;
 
 namespace Solnevik.Tests;
 
-[Collection("weighing")]
 public class ScaleWorkerTests
 {
     private static JsonElement RunWorker(string request)

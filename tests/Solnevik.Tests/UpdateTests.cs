@@ -12,7 +12,6 @@ using Xunit;
 
 namespace Solnevik.Tests;
 
-[Collection("updates")]
 public class UpdateTests
 {
     internal static string Repository { get; } = Ancestors(AppContext.BaseDirectory).First(d => File.Exists(Path.Combine(d, "Solnevik.sln")));
