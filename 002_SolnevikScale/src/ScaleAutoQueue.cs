@@ -19,6 +19,8 @@ public sealed class ScaleAutoQueue(
     Func<DateTimeOffset>? clock = null,
     string? expectedIdentity = null
 ) {
+    /// <summary>No queue: automatic sending is off until the desktop builds one for its settings.</summary>
+    public static ScaleAutoQueue? Empty => null;
     private readonly Func<DateTimeOffset> clock = clock ?? (() => DateTimeOffset.UtcNow);
     private readonly string? expectedIdentity = expectedIdentity != null && !WeightReconnect.ValidIdentity(expectedIdentity)
         ? throw new InvalidDataException("Некорректная привязка весов") : expectedIdentity;
