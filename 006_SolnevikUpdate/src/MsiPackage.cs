@@ -16,7 +16,8 @@ public static class MsiPackage
         try
         {
             if (file.Length is 0 or > MaxBytes) throw new InvalidDataException("Размер пакета обновления неверный. Повторите обновление.");
-            if (Convert.ToHexStringLower(SHA256.Create().ComputeHash(file)) != plan.Sha256)
+            using var sha = SHA256.Create();
+            if (Convert.ToHexStringLower(sha.ComputeHash(file)) != plan.Sha256)
                 throw new InvalidDataException("Пакет обновления изменён или повреждён. Повторите обновление.");
             return file;
         }
