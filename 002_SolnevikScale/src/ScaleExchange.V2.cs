@@ -18,14 +18,14 @@ public static partial class ScaleExchange
 		var index = Index(rows);
 		var weightRows = index.Where(p => ScaleBarcodeProfile.WeightRow(p.Value)).ToArray();
 		var byCode = weightRows.GroupBy(p => DeviceCode(p.Value, profile)).ToDictionary(g => g.Key, g => g.Select(p => p.Key).ToArray());
+		int RowLabel(JsonObject row) => int.TryParse(row["LabelId"]?.ToString(), out int id) ? id : 0;
 		int template = labelId is > 0 ? labelId.Value : weightRows
-			.Select(p => int.TryParse(p.Value["LabelId"]?.ToString(), out int id) ? id : 0).Where(Labels.Contains)
+			.Select(p => RowLabel(p.Value)).Where(Labels.Contains)
 			.GroupBy(id => id).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).Select(g => g.Key).FirstOrDefault();
 		var usedLf = new HashSet<int>(index.Keys.Concat(c.Items.Select(i => i.LfCode).Where(lf => lf > 0)));
 		var usedCodes = new HashSet<string>(byCode.Keys.Concat(c.Items.Select(i => i.Code).Where(code => code != "")));
 		var boundLf = c.Items.Where(i => i.LfCode > 0).Select(i => i.LfCode).ToHashSet();
 		string[] Pending(ScaleItem item) => item.PendingHashes == "" ? [] : item.PendingHashes.Split('|');
-		int RowLabel(JsonObject row) => int.TryParse(row["LabelId"]?.ToString(), out int id) ? id : 0;
 
 		ScalePreview Existing(ScaleItem item, JsonObject row, bool needsBinding)
 		{
@@ -61,9 +61,9 @@ public static partial class ScaleExchange
 			string code = item.Code;
 			if (code == "")
 			{
-				string own = lf.ToString(new string('0', profile.ItemDigits), CultureInfo.InvariantCulture);
+				string digits = new('0', profile.ItemDigits), own = lf.ToString(digits, CultureInfo.InvariantCulture);
 				code = profile.ValidCode(own) && !usedCodes.Contains(own) ? own : Enumerable.Range(1, profile.ItemDigits == 6 ? 999999 : 99999)
-					.Select(n => n.ToString(new string('0', profile.ItemDigits), CultureInfo.InvariantCulture)).FirstOrDefault(n => !usedCodes.Contains(n)) ?? "";
+					.Select(n => n.ToString(digits, CultureInfo.InvariantCulture)).FirstOrDefault(n => !usedCodes.Contains(n)) ?? "";
 				if (code == "") return Problem(item, "Для весов не осталось свободного кода.");
 				usedCodes.Add(code);
 			}
