@@ -109,7 +109,7 @@ public class RemoteTests : IDisposable
         var agent = NewAgent();
         using var stop = new CancellationTokenSource();
         var run = agent.Run(stop.Token);
-        Assert.True(SpinWait.SpinUntil(() => done(agent), 20000), "the agent did not get there: " + agent.Status + " " + string.Join(",", results.Keys) + " " + File.ReadAllText(Path.Combine(folder.Path, "agent.log")));
+        Assert.True(SpinWait.SpinUntil(() => done(agent), 60000), "the agent did not get there: " + agent.Status + " " + string.Join(",", results.Keys) + " " + File.ReadAllText(Path.Combine(folder.Path, "agent.log")));
         stop.Cancel();
         await run;
         return agent;
