@@ -196,7 +196,7 @@ internal sealed partial class MainWindow : Form
                 scaleBar.Visible = false;
                 scaleQueue = null;
                 autoSettings = null;
-                await ReportScaleDelivery(false);
+                await ReportScaleDeliveryAsync(false);
                 return;
             }
             scaleBar.Visible = true;
@@ -259,7 +259,7 @@ internal sealed partial class MainWindow : Form
                     ScaleDiagnosticLog.Record(options.DataDirectory, "scale-queue", loggedScaleFailure);
             }
             scaleStatus.Text = "Весы: " + scaleQueue.Message;
-            await ReportScaleDelivery(true);
+            await ReportScaleDeliveryAsync(true);
         }
         catch (Exception error)
         {

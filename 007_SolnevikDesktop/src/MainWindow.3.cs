@@ -77,7 +77,7 @@ internal sealed partial class MainWindow : Form
                 connection = await RestoreWeight(shop, device, false, activeToken);
                 var settings = new ScaleSettings(shop, connection.Address, connection.DriverDirectory, false, false, 0, 0,
                     false, "", "", connection.HardwareAddress);
-                return await ScaleWorker.Run(options, settings, "weight", null, onReady: null, activeToken);
+                return await ScaleWorker.Run(options, settings, "weight", null, null, activeToken);
             }
 
             try
@@ -148,9 +148,9 @@ internal sealed partial class MainWindow : Form
             await weightSession.Stop();
             ScaleWorker.RequireWeight(await ScaleWorker.Run(options,
                 new ScaleSettings(shop, resolved.Address, resolved.DriverDirectory,
-                    Exchange: false, RefreshProducts: false, 0, 0, AutoOpen: false,
+                    false, false, 0, 0, false,
                     "", "", resolved.HardwareAddress), "weight", null,
-                onReady: null, token));
+                null, token));
             await WeightReconnect.CheckIdentity(resolved, Identity, token);
         }
         var after = await WeightContext(token);

@@ -72,7 +72,7 @@ internal sealed partial class MainWindow : Form
     private readonly CancellationTokenSource scaleShutdown = new();
     private readonly StatusStrip scaleBar;
     private readonly ToolStripStatusLabel scaleStatus;
-    private ScaleAutoQueue scaleQueue = ScaleAutoQueue.Empty;
+    private ScaleAutoQueue? scaleQueue = ScaleAutoQueue.Empty;
     private string? loggedScaleFailure;
     private ScaleSettings? autoSettings;
     private Task scaleCycle = Task.CompletedTask;
@@ -485,12 +485,12 @@ internal sealed partial class MainWindow : Form
         {
             using var dialog = equipmentTestFactory?.Invoke(WeightContext) ?? new EquipmentConnectDialog(
                 options, WeightContext,
-                openScale: parent =>
+                catalogueSetup: parent =>
                 {
                     using var scale = new ScaleDialog(this, options);
                     scale.ShowDialog(parent);
                 },
-                openTerminals: async parent =>
+                paymentSetup: async parent =>
                 {
                     try
                     {

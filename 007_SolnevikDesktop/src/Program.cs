@@ -30,7 +30,7 @@ internal static class Program
         {
             var hwnd=FindWindow(null,"Solnevik — касса магазина");
             // Command 9 restores a minimised window before it is brought to the front.
-            if(hwnd!=nint.Zero){ShowWindow(hwnd,9);SetForegroundWindow(hwnd);}
+            if(hwnd!=IntPtr.Zero){ShowWindow(hwnd,9);SetForegroundWindow(hwnd);}
             return;
         }
         UpdateRunner.PrunePayloads();

@@ -358,7 +358,7 @@ internal sealed class WeightSetupDialog : Form
         // Comparison is possible only after a connection has been checked, and only until
         // acceptance.
         test.Enabled = expected.Enabled = initialized && !busy &&
-            progress.Step is not (WeightSetupStep.NotFound or WeightSetupStep.Accepted);
+            progress.Step is not (WeightSetupStep.Connection or WeightSetupStep.Ready);
         save.Enabled = initialized && !busy && progress.CanSave;
         disable.Enabled = initialized && !busy;
         stop.Visible = busy;
@@ -366,11 +366,11 @@ internal sealed class WeightSetupDialog : Form
         reading.Text = progress.LastWeight is { } value ? $"Последнее показание: {value / 1000m:0.000} кг" : "Нет актуального показания";
         instruction.Text = progress.Step switch
         {
-            WeightSetupStep.NotFound => "1. Найдите весы и проверьте связь. Поддержка чтения веса зависит от прошивки RLS1100.",
-            WeightSetupStep.Connected => "2. Уберите всё с платформы. При необходимости обнулите весы их кнопкой. Введите 0,000 и сравните с дисплеем.",
-            WeightSetupStep.Zero => "3. Положите товар от 0,100 кг. Дождитесь остановки показания, введите вес с дисплея и сравните.",
-            WeightSetupStep.Item => "4. Измените количество товара, чтобы вес отличался. Введите новое показание и сравните.",
-            WeightSetupStep.SecondItem => "5. Уберите товар, поставьте упаковку и нажмите «Тара» на весах. Положите товар от 0,100 кг; введите вес товара без упаковки и сравните.",
+            WeightSetupStep.Connection => "1. Найдите весы и проверьте связь. Поддержка чтения веса зависит от прошивки RLS1100.",
+            WeightSetupStep.Zero => "2. Уберите всё с платформы. При необходимости обнулите весы их кнопкой. Введите 0,000 и сравните с дисплеем.",
+            WeightSetupStep.FirstLoad => "3. Положите товар от 0,100 кг. Дождитесь остановки показания, введите вес с дисплея и сравните.",
+            WeightSetupStep.SecondLoad => "4. Измените количество товара, чтобы вес отличался. Введите новое показание и сравните.",
+            WeightSetupStep.Tare => "5. Уберите товар, поставьте упаковку и нажмите «Тара» на весах. Положите товар от 0,100 кг; введите вес товара без упаковки и сравните.",
             _ => "6. Ноль, два разных груза и вес без упаковки проверены. Сохраните подключение.",
         };
     }

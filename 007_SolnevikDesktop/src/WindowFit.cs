@@ -43,7 +43,7 @@ internal static class WindowFit
     internal static System.Drawing.Size Scale(System.Drawing.Size size, float factor) =>
         new(Scale(size.Width, factor), Scale(size.Height, factor));
 
-    static readonly ConditionalWeakTable<System.Windows.Forms.Control, object> Scaled = [];
+    static readonly ConditionalWeakTable<System.Windows.Forms.Control, object> Scaled = new();
 
     // Scale parent before children, and never scale material that was already scaled.
     internal static void ScaleForDpi(System.Windows.Forms.Form form, System.Drawing.Size? wanted = null, System.Drawing.Size? minimum = null) =>

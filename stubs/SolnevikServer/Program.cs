@@ -1,6 +1,6 @@
 // Stand-in for the Solnevik server (the real one cannot be had here): an HttpListener on 127.0.0.1 that answers
 // the Remote agent's v1/remote API from what a run queues. No business rules of its own beyond keeping state.
-//   mono SolnevikServer.exe <port>
+//   mono SolnevikServer.exe <port> [page-state.json]      (the page part is in Page.cs)
 // A run drives it through /stub/...:
 //   POST /stub/remote/codes {"code":"123456"}              a pairing code the agent may use once (srp1.123456)
 //   POST /stub/remote/jobs {"op":"system.memory","args":{},"risk":"read","runSeconds":30}   queues a job, answers its id
@@ -28,6 +28,7 @@ internal static class Program
     {
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{int.Parse(args[0])}/");
+        Page.Load(args.Length > 1 ? args[1] : "page-state.json");
         listener.Start();
         Console.WriteLine($"Solnevik server stand-in on http://127.0.0.1:{args[0]}/");
         while (true)
@@ -67,6 +68,7 @@ internal static class Program
 
     private static (int, JsonNode?) Route(string method, string path, string bearer, JsonNode? body)
     {
+        if (Page.Route(method, path, body) is { } page) return page;
         if (method == "POST" && path == "/v1/remote/pair")
         {
             if (!bearer.StartsWith("srp1.") || !Codes.Remove(bearer.Substring(5))) return Error(401, "invalid_code", "Код привязки неверен или уже использован");
