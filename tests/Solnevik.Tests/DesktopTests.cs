@@ -1,5 +1,11 @@
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Web.WebView2.Core;
 using System.Windows.Forms;
 using Solnevik.Desktop;
 using Xunit;
@@ -47,25 +53,64 @@ internal sealed class UiThread
     public Task<T> Run<T>(Func<T> work) => Run(() => Task.FromResult(work()));
 }
 
-/// <summary>The till page in a test: answers the bridge's {id, method, input} with {id, ok, result} from Answer.</summary>
+/// <summary>
+/// The till page in a test: a loopback listener (on a free port, or the given one) that answers each bridge message
+/// {id, method, input} with {id, ok, result} from Answer, or {id, ok: false, error} when Answer throws.
+/// </summary>
 internal sealed class TestPage : IDisposable
 {
-    private readonly RemoteTests.Server server = new();
+    private readonly HttpListener listener = new();
     public Func<string, JsonNode?, object?> Answer = (_, _) => null;
-    public readonly System.Collections.Concurrent.ConcurrentQueue<(string Method, JsonNode? Input)> Calls = new();
+    public readonly ConcurrentQueue<(long Id, string Method, JsonNode? Input)> Calls = new();
 
-    public TestPage() => server.Answer = (_, _, body) =>
+    public TestPage(int port = 0)
     {
-        if (body is null) return (200, "page");
-        var method = body["method"]!.GetValue<string>();
-        Calls.Enqueue((method, body["input"]));
-        try { return (200, new { id = body["id"]!.GetValue<long>(), ok = true, result = Answer(method, body["input"]) }); }
-        catch (Exception error) { return (200, new { id = body["id"]!.GetValue<long>(), ok = false, error = error.Message }); }
-    };
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        Origin = new Uri($"http://127.0.0.1:{port}/");
+        listener.Prefixes.Add(Origin.ToString());
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); } catch { return; }
+                _ = Task.Run(() => Serve(context));
+            }
+        });
+    }
 
-    public Uri Origin => server.Address;
+    public Uri Origin { get; }
 
-    public void Dispose() => server.Dispose();
+    private void Serve(HttpListenerContext context)
+    {
+        var text = new StreamReader(context.Request.InputStream).ReadToEnd();
+        object reply = "page";
+        if (text.Length > 0 && JsonNode.Parse(text) is { } body)
+        {
+            var (id, method) = (body["id"]!.GetValue<long>(), body["method"]!.GetValue<string>());
+            Calls.Enqueue((id, method, body["input"]));
+            try { reply = new { id, ok = true, result = Answer(method, body["input"]) }; }
+            catch (Exception error) { reply = new { id, ok = false, error = error.Message }; }
+        }
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(reply);
+        try
+        {
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+        catch (HttpListenerException)
+        {
+        }
+    }
+
+    public void Dispose() => listener.Close();
 }
 
 public class DesktopTests
@@ -136,14 +181,64 @@ public class DesktopTests
         await ui.Run(() => { Buttons(menu).First(b => b.Text == "Проверить обновления").PerformClick(); return 0; });
         await Eventually(ui, () => window.MenuOpen ? null : "closed");
 
-        // A page that cannot be reached leaves the notice with its retry.
-        using var unreachable = new TestPage();
-        var closed = unreachable.Origin;
-        unreachable.Dispose();
-        var failed = await Start(ui, AppOptions.ForTest(closed, Path.Combine(folder.Path, "other")));
-        var retry = await Eventually(ui, () => Buttons(failed).FirstOrDefault(b => b.Text == "Повторить запуск" && b.Visible));
-        Assert.False(Ready(failed).IsCompleted);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => ui.Run(() => failed.CallPage("weightContext")));
+
+        // A message from another origin is ignored; a page that never answers times out; a reload fails what waits.
+        using var held = new ManualResetEventSlim();
+        page.Answer = (method, _) => { if (method == "held") held.Wait(TimeSpan.FromSeconds(60)); return null; };
+        var foreign = ui.Run(() => window.CallPage("held"));
+        var id = (await Eventually(ui, () => page.Calls.Where(c => c.Method == "held").Select(c => (long?)c.Id).FirstOrDefault() is { } found ? (object)found : null));
+        await ui.Run(() => typeof(MainWindow).GetMethod("PageMessage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window,
+            [null, new CoreWebView2WebMessageReceivedEventArgs("http://elsewhere.example/", $"{{\"id\":{id},\"ok\":true,\"result\":1}}")]));
+        await Task.Delay(500);
+        Assert.False(foreign.IsCompleted);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => foreign);
+        var reloaded = ui.Run(() => window.CallPage("held"));
+        await Task.Delay(500);
+        await ui.Run(() => { window.Browser.CoreWebView2.Navigate(page.Origin.ToString()); return 0; });
+        await Assert.ThrowsAsync<IOException>(() => reloaded);
+        held.Set();
+    }
+
+    [Fact]
+    public async Task NoticeOffersRetryUntilThePageAnswers()
+    {
+        using var folder = new TempFolder();
+        var ui = UiThread.Shared;
+        var port = new TestPage();
+        var origin = port.Origin;
+        port.Dispose();
+        var window = await Start(ui, AppOptions.ForTest(origin, folder.Path));
+        var retry = await Eventually(ui, () => Buttons(window).FirstOrDefault(b => b.Text == "Повторить запуск" && b.Visible));
+        Assert.Contains(Buttons(window), b => b.Text == "Закрыть Solnevik");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ui.Run(() => window.CallPage("weightContext")));
+
+        using var page = new TestPage(origin.Port) { Answer = (method, _) => method == "weightContext" ? Till() : null };
+        await ui.Run(() => { retry.PerformClick(); return 0; });
+        await Ready(window);
+        Assert.Equal(("shop1", "device1"), await ui.Run(() => window.WeightContext()));
+        Assert.False(retry.Visible);
+    }
+
+    [Fact]
+    public void WindowFitAndClientLogRules()
+    {
+        // Dialogs keep a margin on the screen but never shrink below 320x240.
+        Assert.Equal(new Size(1248, 700), WindowFit.Fit(new Size(2000, 700), new Rectangle(0, 0, 1280, 1024)));
+        Assert.Equal(new Size(320, 240), WindowFit.Fit(new Size(900, 700), new Rectangle(0, 0, 300, 200)));
+        // The 1024x768 page fits the window, floored to three decimals, between 1/scale (or 0.5) and 1.
+        Assert.Equal(0.781, WindowFit.PageZoom(1200, 900, 144));
+        Assert.Equal(1, WindowFit.PageZoom(1920, 1080, 96));
+        Assert.Equal(1, WindowFit.PageZoom(300, 200, 96));
+        Assert.Equal(0.5, WindowFit.PageZoom(300, 200, 192));
+        Assert.Equal(1, WindowFit.PageZoom(0, 900, 96));
+        Assert.Equal(new Size(1024, 768), WindowFit.PageViewport(1536, 1152, 144, 1));
+
+        using var folder = new TempFolder();
+        ClientLog.Directory = folder.Path;
+        Assert.Equal("Касса закрыта", ClientLog.Message("test", new IOException("Касса закрыта"), "запасной"));
+        Assert.Equal("запасной", ClientLog.Message("test", new IOException("Disk full"), "запасной"));
+        Assert.True(ClientLog.IsRussian("Ёлка"));
+        Assert.Contains("System.IO.IOException", File.ReadAllText(Path.Combine(folder.Path, "Diagnostics", "client-errors.log")));
     }
 
     internal static IEnumerable<Button> Buttons(Control parent) =>
