@@ -50,10 +50,10 @@ internal sealed partial class MainWindow : Form
                     using var keyFile = new SaveFileDialog { Filter = "Ключ Solnevik (*.solnevik-key)|*.solnevik-key", FileName = $"solnevik-receipts-{DateTime.Now:yyyyMMdd-HHmmss}.solnevik-key", OverwritePrompt = true };
                     if (keyFile.ShowDialog(dialog) != DialogResult.OK) return;
                     await Task.Run(() => ReceiptBackup.ValidateFolder(Path.GetDirectoryName(keyFile.FileName)!, options));
-                    // The key file must not sit inside the backup folder; the trailing backslash
+                    // The key file must not sit inside the backup folder; the trailing separator
                     // stops a sibling folder whose name merely starts with the backup folder's
                     // name from matching, so "D:\Copies2" is not treated as inside "D:\Copies".
-                    if (Path.GetFullPath(keyFile.FileName).StartsWith(Path.GetFullPath(folder.SelectedPath).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (Path.GetFullPath(keyFile.FileName).StartsWith(Path.GetFullPath(folder.SelectedPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         throw new IOException("Сохраните ключ отдельно от папки копий");
                     // The key is written before any settings change, so an enabled setup always
                     // has a saved key; a failure here leaves the previous configuration as it was.
@@ -107,14 +107,14 @@ internal sealed partial class MainWindow : Form
                     using (var doc = JsonDocument.Parse(json))
                     {
                         var root = doc.RootElement;
-                        // A review copy holds a single entry written before a sale finished; it is
+                        // A review copy holds the operation prepared before a sale finished; it is
                         // rewrapped into the recovery format with pending set, so the owner sees
                         // it as unconfirmed.
-                        if (root.GetProperty("format").GetString() == "solnevik-receipt-review-v1")
+                        if (root.GetProperty("version").GetString() == "solnevik-receipt-review-v1")
                         {
                             if (MessageBox.Show(dialog, "Это копия, записанная до завершения продажи. Она могла остаться после отменённой попытки. Выгрузить её для проверки владельцем? Перед принятием нужно сравнить номер, товар, сумму и фактическую оплату. Повторное проведение без сверки недопустимо.", "Нужна сверка операции", MessageBoxButtons.YesNo) != DialogResult.Yes)
                                 return Task.CompletedTask;
-                            json = JsonSerializer.Serialize(new { format = "solnevik-next-recovery-v2", context = root.GetProperty("context"), exportedAt = DateTimeOffset.UtcNow.ToString("O"), entries = new[] { root.GetProperty("entry") }, pending = true });
+                            json = JsonSerializer.Serialize(new { version = "solnevik-next-recovery-v2", context = root.GetProperty("context"), exportedAt = DateTimeOffset.UtcNow.ToString("O"), operations = new[] { root.GetProperty("diagnostic") }, pending = true });
                         }
                     }
                     using var save = new SaveFileDialog { Filter = "Документы для сверки (*.json)|*.json", FileName = "solnevik-recovery-review.json" };
