@@ -77,7 +77,17 @@ internal sealed partial class MainWindow
         body.Controls.Add(model);
         AddAction(body, "Подключить", () => connectTerminal(generation, shop, device, dialog, address, model));
         AddAction(body, "Закрыть", () => closeDialog(dialog));
-        dialog.ShowDialog(owner);
+        // The payment cycle waits while terminals are configured.
+        var wasOpen = menuOpen;
+        menuOpen = true;
+        try
+        {
+            dialog.ShowDialog(owner);
+        }
+        finally
+        {
+            menuOpen = wasOpen;
+        }
     }
 
     private void InitializePayments()
