@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text.Json;
 
 namespace Solnevik.Update;
@@ -23,7 +22,7 @@ public sealed class Updater
         var installed = AppContext.BaseDirectory;
         foreach (var file in Directory.GetFiles(installed, "*.dll").Append(Path.Combine(installed, "Solnevik.Updater.exe")).Append(Path.Combine(installed, "Solnevik.Updater.exe.config")))
             if (File.Exists(file)) File.Copy(file, Path.Combine(staged, Path.GetFileName(file)));
-        var exe = Assembly.GetEntryAssembly()!.Location;
+        var exe = UpdateRunner.InstalledExe;
         var from = System.Version.Parse(FileVersionInfo.GetVersionInfo(exe).FileVersion!);
         using var self = Process.GetCurrentProcess();
         var request = new UpdateRequest(self.Id, self.StartTime.ToUniversalTime().Ticks, exe, $"{from.Major}.{from.Minor}.{from.Build}", release);

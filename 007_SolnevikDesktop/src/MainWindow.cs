@@ -109,10 +109,16 @@ internal sealed partial class MainWindow : Form
             // network call.
             if (diagnosticsCycle.IsCompleted && !closing && initialized)
             {
-                diagnosticsCycle = SendNativeDiagnostics();
+                diagnosticsCycle = SendDiagnostics();
             }
         };
         diagnosticsTimer.Start();
+    }
+
+    private async Task SendDiagnostics()
+    {
+        await SendNativeDiagnostics();
+        await ReportNativeDiagnosticsAsync();
     }
 
     private async Task SendNativeDiagnostics()
@@ -155,9 +161,9 @@ internal sealed partial class MainWindow : Form
             request.Headers.TryAddWithoutValidation(ClientDiagnostics.EventHeader, text);
             request.Headers.TryAddWithoutValidation(ClientDiagnostics.ContextHeader,
                 ClientDiagnostics.EncodeHeader(context.Json()));
-            using var response = await WebSocketGateway.Client.SendAsync(request);
             try
             {
+                using var response = await WebSocketGateway.Client.SendAsync(request);
                 var accepted = response.IsSuccessStatusCode;
                 DiagnosticChannel.Runtime.Complete(id, accepted);
                 if (accepted)
@@ -343,7 +349,7 @@ internal sealed partial class MainWindow : Form
         try
         {
             var update = new Solnevik.Update.Updater();
-            await update.Stage(release, updateShutdown.Token);
+            await update.Stage(release, updateShutdown.Token, new Progress<int>(ReportDownload));
             WebSocketGateway.ReleaseEquipment();
             if (initialized)
             {

@@ -1,6 +1,6 @@
 // Stand-in for the Solnevik server (the real one cannot be had here): an HttpListener on 127.0.0.1 that answers
 // the Remote agent's v1/remote API from what a run queues. No business rules of its own beyond keeping state.
-//   mono SolnevikServer.exe <port> [page-state.json]      (the page part is in Page.cs)
+//   mono SolnevikServer.exe <port> [page-state.json]      (the page part is in Page.cs, releases and diagnostics in Release.cs)
 // A run drives it through /stub/...:
 //   POST /stub/remote/codes {"code":"123456"}              a pairing code the agent may use once (srp1.123456)
 //   POST /stub/remote/jobs {"op":"system.memory","args":{},"risk":"read","runSeconds":30}   queues a job, answers its id
@@ -42,7 +42,18 @@ internal static class Program
     {
         var request = context.Request;
         string path = request.Url!.AbsolutePath.TrimEnd('/');
-        string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
+        var bytes = new MemoryStream();
+        request.InputStream.CopyTo(bytes);
+        if (Release.Route(request, path, bytes.ToArray()) is var (status, raw, type))
+        {
+            Console.WriteLine($"{request.HttpMethod} {path} -> {status}");
+            context.Response.StatusCode = status;
+            context.Response.ContentType = type;
+            context.Response.OutputStream.Write(raw, 0, raw.Length);
+            context.Response.Close();
+            return;
+        }
+        string body = Encoding.UTF8.GetString(bytes.ToArray());
         string bearer = request.Headers["Authorization"] is { } auth && auth.StartsWith("Bearer ") ? auth.Substring(7) : "";
         (int Status, JsonNode? Answer) reply;
         try
@@ -54,10 +65,10 @@ internal static class Program
             reply = Error(400, "bad_request", error.Message);
         }
         Console.WriteLine($"{request.HttpMethod} {path} -> {reply.Status}");
-        byte[] bytes = Encoding.UTF8.GetBytes(reply.Answer?.ToJsonString() ?? "null");
+        byte[] answer = Encoding.UTF8.GetBytes(reply.Answer?.ToJsonString() ?? "null");
         context.Response.StatusCode = reply.Status;
         context.Response.ContentType = "application/json; charset=utf-8";
-        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+        context.Response.OutputStream.Write(answer, 0, answer.Length);
         context.Response.Close();
     }
 

@@ -88,9 +88,20 @@ internal sealed class TestPage : IDisposable
 
     public Uri Origin { get; }
 
+    /// <summary>Answers any path but the page's.</summary>
+    public Func<HttpListenerRequest, string, (int Status, byte[] Body)> Other = (_, _) => (404, []);
+
     private void Serve(HttpListenerContext context)
     {
         var text = new StreamReader(context.Request.InputStream).ReadToEnd();
+        if (context.Request.Url!.AbsolutePath != "/")
+        {
+            var other = Other(context.Request, text);
+            context.Response.StatusCode = other.Status;
+            context.Response.OutputStream.Write(other.Body, 0, other.Body.Length);
+            context.Response.Close();
+            return;
+        }
         object reply = "page";
         if (text.Length > 0 && JsonNode.Parse(text) is { } body)
         {
