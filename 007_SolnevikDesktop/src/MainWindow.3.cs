@@ -74,10 +74,8 @@ internal sealed partial class MainWindow : Form
             // Assigns the outer connection so the catch blocks can log the address that was tried.
             async Task<WorkerResponse> ReadWeight(CancellationToken activeToken)
             {
-                connection = await RestoreWeight(shop, device, false, activeToken);
-                var settings = new ScaleSettings(shop, connection.Address, connection.DriverDirectory, false, false, 0, 0,
-                    false, "", "", connection.HardwareAddress);
-                return await ScaleWorker.Run(options, settings, "weight", null, null, activeToken);
+                connection = WeightConnection.ReadFor(options.DataDirectory, shop!, device!);
+                return await readWeight(shop!, device!, capture ?? "", id!, activeToken);
             }
 
             try

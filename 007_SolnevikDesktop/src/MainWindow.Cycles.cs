@@ -15,9 +15,14 @@ internal sealed partial class MainWindow
     {
         var owner = shop is not null && device is not null ? (shop, device) : await WeightContext(token);
         if (WeightConnection.ReadFor(options.DataDirectory, owner.Item1, owner.Item2) is null) return null;
-        var connection = await RestoreWeight(owner.Item1, owner.Item2, refresh || readWeight, token);
-        if (saveIdentity) restoredWeightContext = owner;
-        return connection;
+        if (readWeight)
+            await restoreWeightContext(owner, token);
+        else
+        {
+            await RestoreWeight(owner.Item1, owner.Item2, refresh, token);
+            if (saveIdentity) restoredWeightContext = owner;
+        }
+        return WeightConnection.ReadFor(options.DataDirectory, owner.Item1, owner.Item2);
     }
 
     private IPaymentTerminalAdapter PaymentAdapter(TerminalConnection connection) =>
