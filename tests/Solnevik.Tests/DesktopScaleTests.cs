@@ -110,4 +110,69 @@ public class DesktopScaleTests
         Assert.Equal(1, offered);
         Assert.Single(Directory.GetFiles(Path.Combine(folder.Path, "Rongta", "Onboarding")));
     }
+
+    internal static T Control<T>(Control root, Func<T, bool> match) where T : Control =>
+        root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Control(c, match)).FirstOrDefault(c => c is not null)!;
+
+    private static Task Click(Form dialog, string text) => UiThread.Shared.Run(() =>
+    {
+        Control<Button>(dialog, b => b.Text == text).PerformClick();
+        return 0;
+    });
+
+    [Fact]
+    public async Task EquipmentDialogPairsTheScaleAfterAConfirmedReading()
+    {
+        using var folder = new TempFolder();
+        var options = AppOptions.ForTest(new Uri("http://127.0.0.1:9/"), folder.Path);
+        var dialog = await UiThread.Shared.Run(() =>
+        {
+            var created = new EquipmentConnectDialog(options, () => Task.FromResult(("shop1", "device1")),
+                _ => Task.FromResult(new[] { "192.168.1.87" }), (_, _) => Task.FromResult("0A1B2C3D4E5F"), (_, _) => Task.FromResult(1250));
+            created.Show();
+            return created;
+        });
+        await DesktopTests.Eventually(UiThread.Shared, () => Control<Button>(dialog, b => b.Text == "Да, столько же").Visible ? "" : null);
+        Assert.Equal("1.250 кг", await UiThread.Shared.Run(() => Control<Label>(dialog, l => l.AccessibleName == "Полученный вес").Text.Replace(',', '.')));
+        await Click(dialog, "Да, столько же");
+        await DesktopTests.Eventually(UiThread.Shared, () => Control<Label>(dialog, l => l.AccessibleName == "Шаг подключения").Text == "Весы подключены" ? "" : null);
+
+        var saved = WeightConnection.ReadFor(folder.Path, "shop1", "device1")!;
+        Assert.Equal((2, "192.168.1.87", "0A1B2C3D4E5F"), (saved.VerifiedVersion, saved.Address, saved.HardwareAddress));
+        await UiThread.Shared.Run(() => { dialog.Close(); return 0; });
+    }
+
+    [Fact]
+    public async Task WeightSetupGoesFromConnectionToReady()
+    {
+        using var folder = new TempFolder();
+        var options = AppOptions.ForTest(new Uri("http://127.0.0.1:9/"), folder.Path);
+        var weights = new Queue<int>([0, 0, 500, 750, 400]);
+        var dialog = await UiThread.Shared.Run(() =>
+        {
+            var created = new WeightSetupDialog(options, () => Task.FromResult(("shop1", "device1")),
+                _ => Task.FromResult(Weight(weights.Dequeue())), _ => Task.FromResult(new[] { "192.168.1.87" }), (_, _) => Task.FromResult("0A1B2C3D4E5F"));
+            created.Show();
+            return created;
+        });
+        async Task Step(string button, string expected, string instruction)
+        {
+            await UiThread.Shared.Run(() => { Control<TextBox>(dialog, t => t.AccessibleName == "Вес на дисплее, кг").Text = expected; return 0; });
+            await Click(dialog, button);
+            await DesktopTests.Eventually(UiThread.Shared, () => Control<Button>(dialog, b => b.Text == "Найти весы").Enabled
+                && Control<Label>(dialog, l => l.Text.StartsWith(instruction)) is not null ? "" : null);
+        }
+        await DesktopTests.Eventually(UiThread.Shared, () => Control<Button>(dialog, b => b.Text == "Найти весы").Enabled ? "" : null);
+        await Step("Найти весы", "", "1.");
+        await Step("Проверить связь", "", "2.");
+        await Step("Сравнить с дисплеем", "0,000", "3.");
+        await Step("Сравнить с дисплеем", "0,500", "4.");
+        await Step("Сравнить с дисплеем", "0,750", "5.");
+        await Step("Сравнить с дисплеем", "0,400", "6.");
+        await Click(dialog, "Сохранить подключение");
+        await DesktopTests.Eventually(UiThread.Shared, () => dialog.IsDisposed || !dialog.Visible ? "" : null);
+
+        var saved = WeightConnection.ReadFor(folder.Path, "shop1", "device1")!;
+        Assert.Equal((1, "192.168.1.87"), (saved.VerifiedVersion, saved.Address));
+    }
 }
