@@ -175,4 +175,40 @@ public class DesktopScaleTests
         var saved = WeightConnection.ReadFor(folder.Path, "shop1", "device1")!;
         Assert.Equal((1, "192.168.1.87"), (saved.VerifiedVersion, saved.Address));
     }
+
+    [Fact]
+    public async Task QueueSendsAChangedPriceAndReportsItToThePage()
+    {
+        using var folder = new TempFolder();
+        var scale = new ScaleTests.FakeScale();
+        var item = ScaleTests.Item(1, "Apple", 50000);
+        scale.Add(item);
+        using var page = new TestPage
+        {
+            Answer = (method, _) => method switch
+            {
+                "weightContext" => DesktopTests.Till(),
+                "scaleCatalogueV2" => new { ok = true, catalogue = ScaleTests.Catalogue(item with { Price = 70000 }) },
+                "reserveScaleItems" or "completeScaleCreations" or "reportScaleInventory" => new { ok = true },
+                _ => null,
+            }
+        };
+        var options = AppOptions.ForTest(page.Origin, folder.Path);
+        ScaleWorker.SaveSettings(options, new ScaleSettings("shop1", "192.168.1.87", "solnevik-bundled-rongta-v1", true, true, 1, 1, true,
+            "device1", "2", "0A1B2C3D4E5F"));
+        var window = await UiThread.Shared.Run(() =>
+        {
+            var created = new MainWindow(options, scaleTestExchange: (_, action, catalogue, approved) => Task.FromResult(action == "preview"
+                ? new WorkerResponse(true, "", ScaleExchange.Preview(catalogue, scale.Read(), 1), null)
+                : new WorkerResponse(true, "", [], ScaleExchange.Apply(scale, catalogue, approved, _ => { }, 1))));
+            created.Show();
+            return created;
+        });
+
+        var report = await DesktopTests.Eventually(UiThread.Shared, () => page.Calls.Select(c => c.Input).FirstOrDefault(input =>
+            input?["automatic"]?.GetValue<bool>() == true && input["entries"]!.AsArray().Any(e => e!["state"]!.GetValue<string>() == "synced")));
+        Assert.Equal(70000, report["entries"]![0]!["price"]!.GetValue<int>());
+        Assert.Equal(70000, ScaleExchange.Number(scale.Rows[1], "UnitPrice"));
+        Assert.StartsWith("Весы:", window.ScaleStatusText);
+    }
 }
