@@ -211,4 +211,67 @@ public class DesktopScaleTests
         Assert.Equal(70000, ScaleExchange.Number(scale.Rows[1], "UnitPrice"));
         Assert.StartsWith("Весы:", window.ScaleStatusText);
     }
+
+    [Fact]
+    public async Task CatalogueDialogSendsANewItemAndSavesTheLabelCheck()
+    {
+        using var folder = new TempFolder();
+        var options = AppOptions.ForTest(new Uri("http://127.0.0.1:9/"), folder.Path);
+        var scale = new ScaleTests.FakeScale();
+        var apple = ScaleTests.Item(1, "Apple", 50000);
+        scale.Add(apple);
+        var pear = ScaleTests.Item(0, "Pear", 60000);
+        var catalogue = ScaleTests.Catalogue(apple, pear);
+        var written = new List<string>();
+        // The page keeps what the dialog reserves and completes, as the till page does.
+        Task Write(string method, object input)
+        {
+            written.Add(method);
+            var body = System.Text.Json.JsonSerializer.SerializeToNode(input, ScaleExchange.Json)!;
+            foreach (var item in body["items"]?.AsArray() ?? [])
+                catalogue = catalogue with
+                {
+                    Items = [.. catalogue.Items.Select(i => i.ProductId != item!["productId"]!.GetValue<string>() ? i : i with
+                    {
+                        LfCode = item["lfCode"]!.GetValue<int>(), Code = item["code"]!.GetValue<string>(),
+                        PendingHashes = method == "reserveScaleItems" ? item["creationHash"]!.GetValue<string>() : "",
+                    })]
+                };
+            return Task.CompletedTask;
+        }
+        var dialog = await UiThread.Shared.Run(() =>
+        {
+            var created = new ScaleDialog(() => Task.FromResult(catalogue), options,
+                (action, current, approved) => Task.FromResult(action == "preview"
+                    ? new WorkerResponse(true, "", ScaleExchange.Preview(current, scale.Read(), 0), null)
+                    : new WorkerResponse(true, "", [], ScaleExchange.Apply(scale, current, approved!, _ => { }, 0))),
+                Write, identity: (_, _) => Task.FromResult("0A1B2C3D4E5F"));
+            created.Show();
+            return created;
+        });
+        Task Idle() => DesktopTests.Eventually(UiThread.Shared, () => Control<Button>(dialog, b => b.Text == "Прочитать весы").Enabled ? "" : null);
+        await Idle();
+        await UiThread.Shared.Run(() => { Control<TextBox>(dialog, t => t.AccessibleName == "IP-адрес весов").Text = "192.168.1.87"; return 0; });
+        await Click(dialog, "Прочитать весы");
+        await Idle();
+        await Click(dialog, "Отправить выбранные");
+        await Idle();
+        Assert.Equal(["reserveScaleItems", "completeScaleCreations"], written);
+        Assert.Contains(scale.Rows.Values, row => row["PluName"]?.ToString() == "Pear");
+
+        await Click(dialog, "3. Проверить этикетку");
+        var label = (ScaleLabelDialog)await DesktopTests.Eventually(UiThread.Shared,
+            () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is ScaleLabelDialog));
+        await UiThread.Shared.Run(() =>
+        {
+            label.NameMatches.Checked = true;
+            label.Barcode.Text = "2000010012345";
+            Control<Button>(label, b => b.Text == "Проверить этикетку").PerformClick();
+            return 0;
+        });
+        await DesktopTests.Eventually(UiThread.Shared, () => ScaleWorker.Settings(options) is { NewLabelChecked: true } saved ? saved : null);
+        var settings = ScaleWorker.Settings(options)!;
+        Assert.Equal((true, 1, "0A1B2C3D4E5F"), (settings.LabelChecked, settings.AcceptedNewLabelId, settings.HardwareAddress));
+        Assert.Equal("checkScaleSetupLabel", written.Last());
+    }
 }
