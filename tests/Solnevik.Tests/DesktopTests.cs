@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -65,14 +64,7 @@ internal sealed class TestPage : IDisposable
 
     public TestPage(int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        Origin = new Uri($"http://127.0.0.1:{port}/");
+        Origin = new Uri($"http://127.0.0.1:{(port == 0 ? TestEnvironment.FreePort() : port)}/");
         listener.Prefixes.Add(Origin.ToString());
         listener.Start();
         _ = Task.Run(async () =>

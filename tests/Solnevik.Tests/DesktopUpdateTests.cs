@@ -20,13 +20,20 @@ internal static class TestEnvironment
 {
     internal static int ReleasePort { get; private set; }
 
-    [ModuleInitializer]
-    internal static void Isolate()
+    /// <summary>A loopback port that nothing listens on now.</summary>
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        ReleasePort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    [ModuleInitializer]
+    internal static void Isolate()
+    {
+        ReleasePort = FreePort();
         Environment.SetEnvironmentVariable("SOLNEVIK_ORIGIN", $"http://127.0.0.1:{ReleasePort}/");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "solnevik-tests-" + Guid.NewGuid().ToString("N")));
     }
@@ -120,10 +127,7 @@ public class DesktopUpdateTests
         await Invoke(window, "SendNativeDiagnostics");
         Assert.Contains(page.Calls, c => c.Method == "markNativeRecovery" && c.Input!["status"]!.GetValue<string>() == "failed");
         id = "r3";
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        SolnevikServer.Origin = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
+        SolnevikServer.Origin = new Uri($"http://127.0.0.1:{TestEnvironment.FreePort()}/");
         await Invoke(window, "SendNativeDiagnostics");
         foreach (var freed in new[] { "r2", "r3" })
         {

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -22,11 +21,7 @@ public class RemoteTests : IDisposable
 
         public Server()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Address = new Uri($"http://127.0.0.1:{port}/");
+            Address = new Uri($"http://127.0.0.1:{TestEnvironment.FreePort()}/");
             listener.Prefixes.Add(Address.ToString());
             listener.Start();
             _ = Task.Run(async () =>
