@@ -118,17 +118,19 @@ internal sealed partial class MainWindow
             var context = await PaymentContext(false);
             var shop = context.GetProperty("shopId").GetString()!;
             var device = context.GetProperty("deviceId").GetString()!;
-            if (paymentScope != shop + "|" + device || paymentGeneration != generation)
+            var scope = shop + "|" + device;
+            var selected = PaymentStore.Default(shop, device);
+            if (paymentScope != scope || paymentGeneration != generation)
             {
-                await PublishPaymentBindings(shop, device, PaymentStore.Default(shop, device));
-                (paymentScope, paymentGeneration) = (shop + "|" + device, generation);
+                await PublishPaymentBindings(shop, device, selected);
+                (paymentScope, paymentGeneration) = (scope, generation);
             }
             if (await CallPage("paymentIntent") is not { ValueKind: JsonValueKind.Object } request) return;
             var intent = request.GetProperty("intent").Deserialize<TerminalIntent>(PaymentJson.Options)!;
             intentId = intent.Id;
             if (request.TryGetProperty("proof", out var proof) && proof.ValueKind == JsonValueKind.Object)
                 PaymentStore.Recover(proof, shop, device, intent.Id);
-            var connection = PaymentStore.Connections(shop, device).FirstOrDefault(c => c.Id == PaymentStore.Default(shop, device))
+            var connection = PaymentStore.Connections(shop, device).FirstOrDefault(c => c.Id == selected)
                 ?? throw new InvalidDataException("Подключите терминал Kaspi: меню Solnevik → «Платёжные терминалы».");
             var manager = new PaymentTerminalManager(PaymentStore, PaymentAdapter, async (operation, token) =>
                 await CallPage("paymentClaim", new { intentId = operation.Intent.Id }, token) is { ValueKind: JsonValueKind.Object } claim
