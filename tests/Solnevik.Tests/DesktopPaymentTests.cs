@@ -14,6 +14,16 @@ public class DesktopPaymentTests
 
     private static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
 
+    /// <summary>A till store with its signing key and the terminal bound.</summary>
+    private (PaymentStore Store, TerminalConnection Connection) Bound(string folder)
+    {
+        var store = new PaymentStore(folder);
+        store.PublicKey();
+        var connection = PaymentTests.Connection(terminal);
+        store.SaveConnection(connection);
+        return (store, connection);
+    }
+
     /// <summary>Operations compare by their JSON, since the cheque is a dictionary.</summary>
     private static string Text(TerminalOperation operation) => JsonSerializer.Serialize(operation, PaymentJson.Options);
 
@@ -21,10 +31,7 @@ public class DesktopPaymentTests
     public async Task PaymentThroughTheTillJournalIsProvedAndRecovered()
     {
         using var folder = new TempFolder();
-        var store = new PaymentStore(folder.Path);
-        store.PublicKey();
-        var connection = PaymentTests.Connection(terminal);
-        store.SaveConnection(connection);
+        var (store, connection) = Bound(folder.Path);
 
         var done = await Manager(store).Run(connection, PaymentTests.Payment());
         Assert.Equal("success", done.State);
@@ -42,10 +49,7 @@ public class DesktopPaymentTests
     public async Task StoreRules()
     {
         using var folder = new TempFolder();
-        var store = new PaymentStore(folder.Path);
-        store.PublicKey();
-        var connection = PaymentTests.Connection(terminal);
-        store.SaveConnection(connection);
+        var (store, connection) = Bound(folder.Path);
         store.SelectDefault(connection);
         var done = await Manager(store).Run(connection, PaymentTests.Payment());
         var proof = Json(store.Proof(done));
