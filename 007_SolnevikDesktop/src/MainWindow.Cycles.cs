@@ -144,10 +144,10 @@ internal sealed partial class MainWindow
         }
         catch (Exception error)
         {
-            var text = ClientLog.Message("payment", error, "Операция Kaspi не выполнена. Проверьте терминал и повторите.");
             if (intentId is null || generation != pageGeneration) return;
             try
             {
+                var text = ClientLog.Message("payment", error, "Операция Kaspi не выполнена. Проверьте терминал и повторите.");
                 await CallPage("paymentState", new { intentId, state = "error", message = text });
             }
             catch (Exception unreported)
