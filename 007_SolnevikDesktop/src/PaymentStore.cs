@@ -19,22 +19,8 @@ internal sealed class PaymentStore : ITerminalJournal
         Directory.CreateDirectory(Path.Combine(directory,"Payments"));
         file=Path.Combine(directory,"Payments","journal.dpapi");
     }
-    private static readonly AsyncLocal<string?> locked=new();
-    /// <summary>
-    /// A flow that already holds the lock (a nested persist, publish or cycle step) uses it again
-    /// instead of failing on its own FileShare.None.
-    /// </summary>
     public IDisposable Lock()
-    {
-        if(locked.Value==file)return new MemoryStream();
-        var stream=new FileStream(file+".lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
-        locked.Value=file;
-        return new Held(stream);
-    }
-    private sealed class Held(FileStream stream):IDisposable
-    {
-        public void Dispose(){locked.Value=null;stream.Dispose();}
-    }
+        => new FileStream(file+".lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
     internal sealed record State(
         TerminalConnection[] Connections,
         TerminalOperation[] Operations,

@@ -70,9 +70,6 @@ public class DesktopPaymentTests
         Assert.Equal("success", store.Read().Single().State);
         // A terminal already bound to one connection is refused for another.
         Assert.Throws<InvalidDataException>(() => store.SaveConnection(connection with { Id = "conn2" }));
-        // Nested uses of the lock in one flow do not fail on the lock file.
-        using (store.Lock())
-            store.Recover(proof, "shop1", "device1", "i1");
         // The store reads back from disk.
         var reloaded = new PaymentStore(folder.Path);
         Assert.Equal("conn1", reloaded.Default("shop1", "device1"));
