@@ -12,6 +12,7 @@ internal sealed class Pv2Responder : IDisposable
     private readonly UdpClient socket = new(new IPEndPoint(IPAddress.Loopback, 0));
     public string Weight = "0001.250";
     public bool Garbled;
+    private volatile bool disposed;
     public IPEndPoint EndPoint => (IPEndPoint)socket.Client.LocalEndPoint!;
 
     public Pv2Responder() => new Thread(Serve) { IsBackground = true }.Start();
@@ -19,13 +20,13 @@ internal sealed class Pv2Responder : IDisposable
     // A thread of its own: the sessions under test block pool threads while they wait for replies.
     private void Serve()
     {
-        while (true)
+        while (!disposed)
         {
             byte[] query;
             IPEndPoint from = new(IPAddress.Any, 0);
             try { query = socket.Receive(ref from); }
+            catch when (disposed) { return; } // Mono's half-disposed client may throw anything here
             catch (SocketException) { continue; } // an ICMP error from a session that already closed
-            catch (ObjectDisposedException) { return; }
             byte[] reply;
             if (query[0] == 0x0e && query[1] == 1)
             {
@@ -37,7 +38,8 @@ internal sealed class Pv2Responder : IDisposable
             }
             else if (query[0] == 0xd2) reply = Packet(Garbled ? "00x1.250" : Weight);
             else continue;
-            socket.Send(reply, reply.Length, from);
+            try { socket.Send(reply, reply.Length, from); }
+            catch when (disposed) { return; }
         }
     }
 
@@ -51,5 +53,9 @@ internal sealed class Pv2Responder : IDisposable
         return packet;
     }
 
-    public void Dispose() => socket.Dispose();
+    public void Dispose()
+    {
+        disposed = true;
+        socket.Dispose();
+    }
 }
