@@ -34,7 +34,7 @@ internal static class ReceiptBackup{private const string Marker=".solnevik-recei
  /// The key must be 32 bytes (AES-256) and the text at most 32,000,000 UTF-8 bytes. A fresh random
  /// 12-byte nonce is drawn for every call, so one key never reuses a nonce.
  /// </summary>
- public static byte[] Encrypt(string raw,byte[] key){var bytes=Encoding.UTF8.GetBytes(raw);if(key.Length is not 32||bytes.Length> 32_000_000)throw new InvalidDataException();var nonce=RandomNumberGenerator.GetBytes(12);var tag=new byte[16];var encrypted=new byte[bytes.Length];using var aes=new AesGcm(key,16);aes.Encrypt(nonce,bytes,encrypted,tag,Aad);return JsonSerializer.SerializeToUtf8Bytes(new{format="solnevik-receipt-backup-v1",nonce=Convert.ToBase64String(nonce),tag=Convert.ToBase64String(tag),data=Convert.ToBase64String(encrypted)});}
+ public static byte[] Encrypt(string raw,byte[] key){var bytes=Encoding.UTF8.GetBytes(raw);if(key.Length is not 32 or<0||bytes.Length> 32_000_000)throw new InvalidDataException();var nonce=RandomNumberGenerator.GetBytes(12);var tag=new byte[16];var encrypted=new byte[bytes.Length];using var aes=new AesGcm(key,16);aes.Encrypt(nonce,bytes,encrypted,tag,Aad);return JsonSerializer.SerializeToUtf8Bytes(new{format="solnevik-receipt-backup-v1",nonce=Convert.ToBase64String(nonce),tag=Convert.ToBase64String(tag),data=Convert.ToBase64String(encrypted)});}
  /// <summary>
  /// Checks format before decrypting; AES-GCM with the same associated data authenticates nonce, tag
  /// and data together, so a changed file or wrong key makes Decrypt throw instead of returning

@@ -72,7 +72,7 @@ internal sealed partial class MainWindow : Form
     private readonly CancellationTokenSource scaleShutdown = new();
     private readonly StatusStrip scaleBar;
     private readonly ToolStripStatusLabel scaleStatus;
-    private ScaleAutoQueue? scaleQueue = ScaleAutoQueue.Empty;
+    private ScaleAutoQueue scaleQueue = ScaleAutoQueue.Empty;
     private string? loggedScaleFailure;
     private ScaleSettings? autoSettings;
     private Task scaleCycle = Task.CompletedTask;

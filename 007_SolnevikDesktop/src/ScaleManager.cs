@@ -531,7 +531,7 @@ internal static class ScaleWorker
     }
 
     internal static async Task<WorkerResponse> Run(AppOptions options, ScaleSettings settings,
-        string action, ScaleCatalogue? current, ScalePreview[]? approved = null,
+        string action, ScaleCatalogue current, ScalePreview[]? approved = null,
         CancellationToken cancellationToken = default)
     {
         ScaleDiagnosticLog.Record(options.DataDirectory, action, "started", settings.Address);
@@ -552,7 +552,7 @@ internal static class ScaleWorker
     }
 
     private static async Task<WorkerResponse> RunCore(AppOptions options, ScaleSettings settings,
-        string action, ScaleCatalogue? current, ScalePreview[]? approved,
+        string action, ScaleCatalogue current, ScalePreview[]? approved,
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
