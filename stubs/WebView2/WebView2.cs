@@ -31,9 +31,10 @@ namespace Microsoft.Web.WebView2.WinForms
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public sealed class CoreWebView2EnvironmentOptions(string? additionalBrowserArguments = null)
+    /// <summary>The browser arguments are taken and left unused: there is no browser process to start.</summary>
+    public sealed class CoreWebView2EnvironmentOptions
     {
-        public string? AdditionalBrowserArguments { get; } = additionalBrowserArguments;
+        public CoreWebView2EnvironmentOptions(string? additionalBrowserArguments = null) { }
     }
 
     public sealed class CoreWebView2Environment
@@ -58,14 +59,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2PrintStatus { Succeeded, PrinterUnavailable, OtherError }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted, CannotConnect, OperationCanceled }
-
-    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
-
-    public sealed class CoreWebView2NavigationCompletedEventArgs(bool success, CoreWebView2WebErrorStatus status) : EventArgs
+    public sealed class CoreWebView2NavigationCompletedEventArgs(bool success) : EventArgs
     {
         public bool IsSuccess { get; } = success;
-        public CoreWebView2WebErrorStatus WebErrorStatus { get; } = status;
     }
 
     public sealed class CoreWebView2WebMessageReceivedEventArgs(string source, string json) : EventArgs
@@ -74,9 +70,8 @@ namespace Microsoft.Web.WebView2.Core
         public string WebMessageAsJson { get; } = json;
     }
 
-    public sealed class CoreWebView2ProcessFailedEventArgs(CoreWebView2ProcessFailedKind kind) : EventArgs
+    public sealed class CoreWebView2ProcessFailedEventArgs : EventArgs
     {
-        public CoreWebView2ProcessFailedKind ProcessFailedKind { get; } = kind;
     }
 
     public sealed class CoreWebView2
@@ -108,15 +103,14 @@ namespace Microsoft.Web.WebView2.Core
             {
                 success = false;
             }
-            Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(success,
-                success ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.CannotConnect));
+            Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(success));
         }
 
         public void NavigateToString(string html)
         {
             Source = "about:blank";
             document = html;
-            Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(true, CoreWebView2WebErrorStatus.Unknown));
+            Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(true));
         }
 
         /// <summary>The page's reply to a POST of the message is raised as the page's own message; a
@@ -133,7 +127,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             catch (HttpRequestException)
             {
-                Raise(ProcessFailed, new CoreWebView2ProcessFailedEventArgs(CoreWebView2ProcessFailedKind.RenderProcessExited));
+                Raise(ProcessFailed, new CoreWebView2ProcessFailedEventArgs());
             }
         }
 
