@@ -30,17 +30,28 @@ public class RemoteTests : IDisposable
                 {
                     HttpListenerContext context;
                     try { context = await listener.GetContextAsync(); } catch { return; }
-                    string text = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    string bearer = context.Request.Headers["Authorization"]?.Substring("Bearer ".Length) ?? "";
-                    var body = text.Length == 0 ? null : JsonNode.Parse(text);
-                    Requests.Enqueue((context.Request.Url!.AbsolutePath, bearer, body));
-                    var (status, answer) = Answer(context.Request.Url.AbsolutePath, bearer, body);
-                    byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(answer, Protocol.Json));
-                    context.Response.StatusCode = status;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
+                    // Each request is served on its own, as a real server does: a request the agent cuts (the watch
+                    // poll of a job that has ended) neither holds up nor, by failing, ends the serving of the next.
+                    _ = Task.Run(() => Serve(context));
                 }
             });
+        }
+
+        private void Serve(HttpListenerContext context)
+        {
+            try
+            {
+                string text = new StreamReader(context.Request.InputStream).ReadToEnd();
+                string bearer = context.Request.Headers["Authorization"]?.Substring("Bearer ".Length) ?? "";
+                var body = text.Length == 0 ? null : JsonNode.Parse(text);
+                Requests.Enqueue((context.Request.Url!.AbsolutePath, bearer, body));
+                var (status, answer) = Answer(context.Request.Url.AbsolutePath, bearer, body);
+                byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(answer, Protocol.Json));
+                context.Response.StatusCode = status;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (Exception) { context.Response.Abort(); }
         }
 
         public void Dispose() => listener.Close();
