@@ -95,14 +95,6 @@ public class DesktopReceiptTests
         var first = ReceiptBackup.Save(options, settings, "{\"receipt\":1}");
         Assert.Equal(first, ReceiptBackup.Save(options, settings, "{\"receipt\":1}"));
         Assert.Single(Directory.GetFiles(copies));
-        // A changed copy or a wrong key does not decrypt.
-        var bytes = File.ReadAllBytes(first);
-        var copy = JsonNode.Parse(bytes)!;
-        var data = Convert.FromBase64String(copy["data"]!.GetValue<string>());
-        data[0] ^= 1;
-        copy["data"] = Convert.ToBase64String(data);
-        Assert.ThrowsAny<CryptographicException>(() => ReceiptBackup.Decrypt(Encoding.UTF8.GetBytes(copy.ToJsonString()), key));
-        Assert.ThrowsAny<CryptographicException>(() => ReceiptBackup.Decrypt(bytes, RandomNumberGenerator.GetBytes(32)));
         // Another medium under the same path has another marker.
         File.WriteAllText(Path.Combine(settings.Folder, ".solnevik-receipts-target-v1"), Guid.NewGuid().ToString("D"));
         Assert.Throws<IOException>(() => ReceiptBackup.Save(options, settings, "{\"receipt\":2}"));

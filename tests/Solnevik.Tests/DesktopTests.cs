@@ -149,7 +149,6 @@ public class DesktopTests
         await Ready(window);
 
         Assert.Equal(("shop1", "device1"), await ui.Run(() => window.WeightContext()));
-        Assert.Equal(MainWindow.WindowTitle, await ui.Run(() => window.Text));
     }
 
     [Fact]

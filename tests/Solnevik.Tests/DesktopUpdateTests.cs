@@ -127,8 +127,10 @@ public class DesktopUpdateTests
         await Invoke(window, "SendNativeDiagnostics");
         Assert.Contains(page.Calls, c => c.Method == "markNativeRecovery" && c.Input!["status"]!.GetValue<string>() == "failed");
         id = "r3";
+        var origin = SolnevikServer.Origin;
         SolnevikServer.Origin = new Uri($"http://127.0.0.1:{TestEnvironment.FreePort()}/");
-        await Invoke(window, "SendNativeDiagnostics");
+        try { await Invoke(window, "SendNativeDiagnostics"); }
+        finally { SolnevikServer.Origin = origin; }
         foreach (var freed in new[] { "r2", "r3" })
         {
             Assert.True(DiagnosticChannel.Runtime.TryReserve(freed), freed);

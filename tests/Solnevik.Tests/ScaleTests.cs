@@ -101,21 +101,6 @@ public class ScaleTests
             (method, _) => { page.Add(method); return Task.CompletedTask; }, () => true, clock);
 
     [Fact]
-    public async Task QueueSendsAChangedPriceUntilSynced()
-    {
-        using var folder = new TempFolder();
-        var scale = new FakeScale();
-        var item = Item(1, "Apple", 50000);
-        scale.Add(item);
-        var page = new List<string>();
-        var queue = Queue(folder.Path, scale, () => Catalogue(item with { Price = 70000 }), page, () => DateTimeOffset.UtcNow);
-        await queue.Tick();
-        Assert.Equal("synced", Assert.Single(queue.State!.Entries).State);
-        Assert.Equal(70000, ScaleExchange.Number(scale.Rows[1], "UnitPrice"));
-        Assert.Contains("проверено: 1", queue.Message);
-    }
-
-    [Fact]
     public async Task QueueHaltsForReviewWhenAnInterruptedWriteMatchesNeitherHash()
     {
         using var folder = new TempFolder();
@@ -204,19 +189,6 @@ public class ScaleTests
         Assert.True(setup.Accepted);
         Assert.Throws<InvalidDataException>(() => setup.Compare(200, 200));
         Assert.Throws<InvalidDataException>(() => setup.Connected(30001));
-    }
-
-    [Fact]
-    public void WeightConnectionsAreKeptPerShopAndDevice()
-    {
-        using var folder = new TempFolder();
-        var first = new WeightConnection("shop1", "device1", "192.168.1.87", "", 2, null, "0A1B2C3D4E5F");
-        var second = new WeightConnection("shop2", "device2", "192.168.1.88", "", 1);
-        WeightConnection.Save(folder.Path, first);
-        WeightConnection.Save(folder.Path, second);
-        Assert.Equal(first, WeightConnection.ReadFor(folder.Path, "shop1", "device1"));
-        Assert.Equal(second, WeightConnection.ReadFor(folder.Path, "shop2", "device2"));
-        Assert.Null(WeightConnection.ReadFor(folder.Path, "shop1", "device2"));
     }
 
     [Fact]

@@ -128,7 +128,7 @@ public class UpdateTests
             await Assert.ThrowsAsync<InvalidDataException>(() => wrong.Download(release, file, new Progress<int>(), default));
         Assert.False(File.Exists(file));
         using (var shorter = new UpdateClient(new ReleaseServer("", installer, 9)))
-            await Assert.ThrowsAnyAsync<Exception>(() => shorter.Download(release, file, new Progress<int>(), default));
+            await Assert.ThrowsAsync<InvalidDataException>(() => shorter.Download(release, file, new Progress<int>(), default));
         Assert.False(File.Exists(file));
         File.WriteAllText(file, "earlier");
         using (var client = new UpdateClient(new ReleaseServer("", installer)))
