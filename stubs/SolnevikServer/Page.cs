@@ -1,6 +1,8 @@
 // The web till page of the Solnevik server stand-in. GET / serves a plain page; POST / takes the desktop's bridge
 // message {id, method, input} and answers {id, ok, result}. Answers come from the state file (shop, device, cashier,
-// catalogue, webMenu), or from a page request a run queued; what the desktop writes is kept under "written".
+// catalogue, webMenu), or from a page request a run queued; what the desktop writes is kept under "written". The
+// catalogue takes the bindings the desktop reserves and completes, "terminals" the terminals it binds, and "claims"
+// the payment intents whose dispatch it was granted (once each).
 //   POST /stub/page/requests {"method":"weightRequest","result":{...}}   the next call of that method gets this result
 //   GET  /stub/page/state                                                 the state file, with what the desktop wrote
 //   GET  /stub/page/calls                                                 the last calls the desktop made
@@ -63,12 +65,9 @@ internal static class Page
     {
         Calls.Add(new JsonObject { ["at"] = DateTimeOffset.UtcNow, ["method"] = name, ["input"] = input?.DeepClone() });
         if (Calls.Count > 500) Calls.RemoveAt(0);
-        if (input is not null)
-        {
-            state["written"]![name] = input.DeepClone();
-            Save();
-        }
+        if (input is not null) state["written"]![name] = input.DeepClone();
         var result = Queued.TryGetValue(name, out var queue) && queue.Count > 0 ? queue.Dequeue() : Answer(name, input);
+        if (input is not null) Save();
         return new JsonObject { ["id"] = id, ["ok"] = true, ["result"] = result };
     }
 
@@ -92,13 +91,23 @@ internal static class Page
             case "scaleSetupCatalogue":
             case "scaleCatalogueV2":
                 return new JsonObject { ["ok"] = true, ["catalogue"] = state["catalogue"]!.DeepClone() };
-            case "checkScaleSetupLabel":
             case "reserveScaleItems":
             case "completeScaleCreations":
-            case "reportScaleInventory":
+                return Bind(name == "reserveScaleItems", input!);
             case "paymentBind":
+                if (state["terminals"] is not JsonObject terminals) state["terminals"] = terminals = [];
+                terminals[input!["id"]!.GetValue<string>()] = input.DeepClone();
+                return new JsonObject { ["ok"] = true };
             case "paymentClaim":
+                if (state["claims"] is not JsonArray claims) state["claims"] = claims = [];
+                string intent = input!["intentId"]!.GetValue<string>();
+                if (claims.Any(c => c!.GetValue<string>() == intent)) return new JsonObject { ["ok"] = false };
+                claims.Add(intent);
+                return new JsonObject { ["ok"] = true };
             case "stateSnapshot":
+                return new JsonObject { ["ok"] = true, ["state"] = state.DeepClone() };
+            case "checkScaleSetupLabel":
+            case "reportScaleInventory":
                 return new JsonObject { ["ok"] = true };
             case "backupSnapshot":
                 return new JsonObject { ["context"] = Till(), ["operations"] = new JsonArray() }.ToJsonString();
@@ -114,5 +123,25 @@ internal static class Page
             default:
                 return null;
         }
+    }
+
+    /// <summary>
+    /// Puts the sent bindings into the catalogue by productId: PLU and code (lfCode and code, or for an existing
+    /// binding scaleId and deviceCode), and the creation hash as pending while reserved, cleared when completed.
+    /// </summary>
+    private static JsonNode Bind(bool reserve, JsonNode input)
+    {
+        var items = state["catalogue"]!["items"]!.AsArray();
+        var found = input["items"]!.AsArray().Select(sent => (Sent: sent!,
+            Item: items.FirstOrDefault(i => i!["productId"]!.GetValue<string>() == sent!["productId"]!.GetValue<string>()))).ToArray();
+        if (found.FirstOrDefault(f => f.Item is null).Sent is { } missing)
+            return new JsonObject { ["ok"] = false, ["message"] = $"Товар {missing["productId"]} не найден в каталоге." };
+        foreach (var (sent, item) in found)
+        {
+            item!["lfCode"] = (sent["lfCode"] ?? sent["scaleId"])!.DeepClone();
+            item["code"] = (sent["code"] ?? sent["deviceCode"])!.DeepClone();
+            item["pendingHashes"] = reserve ? sent["creationHash"]?.DeepClone() ?? "" : "";
+        }
+        return new JsonObject { ["ok"] = true };
     }
 }

@@ -49,6 +49,7 @@ internal static class Program
             Console.WriteLine($"{request.HttpMethod} {path} -> {status}");
             context.Response.StatusCode = status;
             context.Response.ContentType = type;
+            context.Response.ContentLength64 = raw.Length;   // the till counts its download progress against it
             context.Response.OutputStream.Write(raw, 0, raw.Length);
             context.Response.Close();
             return;
