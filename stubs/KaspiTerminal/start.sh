@@ -23,6 +23,7 @@ if [ ! -f "$dir/terminal.crt" ]; then
   printf 'subjectAltName=DNS:terminal.kaspipos.kz\nextendedKeyUsage=serverAuth\n' > "$dir/ext.cnf"
   openssl x509 -req -in "$dir/terminal.csr" -CA "$dir/ca.crt" -CAkey "$dir/ca.key" -CAcreateserial -days 365 \
     -extfile "$dir/ext.cnf" -out "$dir/terminal.crt" 2>/dev/null
-  cert-sync --user "$dir/ca.crt" >/dev/null
 fi
+# Trusted on every start, so a till run under another HOME, or after the trust store was reset, still accepts it.
+cert-sync --user "$dir/ca.crt" >/dev/null
 exec ip netns exec kaspi python3 "$(dirname "$0")/terminal.py" 10.77.0.2 "$dir/terminal.crt" "$dir/terminal.key"
