@@ -94,11 +94,11 @@ public class ScaleTests
         Assert.Equal(1, ScaleExchange.Preview(Catalogue(Item(0, "Fig", 100)), scale.Read(), 0).Single().LabelId);
     }
 
-    private static ScaleAutoQueue Queue(string directory, FakeScale scale, Func<ScaleCatalogue> catalogue, List<string> page, Func<DateTimeOffset> clock) =>
+    private static ScaleAutoQueue Queue(string directory, FakeScale scale, Func<ScaleCatalogue> catalogue, Func<DateTimeOffset> clock) =>
         new(directory, "192.168.1.87", "shop1", 1, () => Task.FromResult(catalogue()),
             c => Task.FromResult(ScaleExchange.Preview(c, scale.Read(), 1)),
             (c, selected) => Task.FromResult(ScaleExchange.Apply(scale, c, selected, _ => { }, 1)),
-            (method, _) => { page.Add(method); return Task.CompletedTask; }, () => true, clock);
+            (_, _) => Task.CompletedTask, () => true, clock);
 
     [Fact]
     public async Task QueueHaltsForReviewWhenAnInterruptedWriteMatchesNeitherHash()
@@ -108,7 +108,7 @@ public class ScaleTests
         var item = Item(1, "Apple", 50000);
         scale.Add(item);
         var now = DateTimeOffset.UtcNow;
-        var queue = Queue(folder.Path, scale, () => Catalogue(item with { Price = 70000 }), [], () => now);
+        var queue = Queue(folder.Path, scale, () => Catalogue(item with { Price = 70000 }), () => now);
         await queue.Tick();
         Assert.Equal("queued", queue.State!.Entries[0].State);
         Assert.Equal(1, queue.State.Failures);
