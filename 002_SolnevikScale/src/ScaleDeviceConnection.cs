@@ -78,6 +78,6 @@ public sealed record ScaleDeviceConnection(
     /// match; otherwise the version becomes 0 and the time null.
     /// </summary>
     public WeightConnection Apply(WeightConnection? accepted) => new(ShopId, DeviceId, Address, DriverDirectory,
-        accepted?.HardwareAddress == HardwareAddress && accepted.DriverDirectory == DriverDirectory ? accepted.VerifiedVersion : 0,
-        accepted?.HardwareAddress == HardwareAddress && accepted.DriverDirectory == DriverDirectory ? accepted.VerifiedAt : null, HardwareAddress);
+        accepted is not null && accepted.HardwareAddress == HardwareAddress && accepted.DriverDirectory == DriverDirectory ? accepted.VerifiedVersion : 0,
+        accepted is not null && accepted.HardwareAddress == HardwareAddress && accepted.DriverDirectory == DriverDirectory ? accepted.VerifiedAt : null, HardwareAddress);
 }

@@ -212,7 +212,8 @@ public static partial class ScaleExchange
 		{
 			if(!index.TryGetValue(item.LfCode,out var row))
 				return new ScalePreview(item,"",item.Price,"","Такого LFCode нет в подключённой кассе.",false);
-			if(row["Code"]?.ToString()!=item.Code)
+			// The scale keeps the code without its leading zeros, so it is padded back to six digits.
+			if(row["Code"]?.ToString().PadLeft(6,'0')!=item.Code)
 				return new ScalePreview(item,Name(row),Number(row,"UnitPrice"),Hash(row),"LFCode уже занят другим кодом.",false);
 			int before=Number(row,"UnitPrice");
 			// The name comes from the scale, so under protocol 1 only the price can differ.

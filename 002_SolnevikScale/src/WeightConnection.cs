@@ -187,13 +187,17 @@ public static class WeightReconnect
         if (configured == saved.HardwareAddress) return saved;
         var matches = new List<string>();
         // Only local addresses are probed, and each one only once. Every probe is compared against
-        // the saved hardware address.
+        // the saved hardware address; an endpoint the network cannot reach is not a match.
         var directCandidates = (await discover(token)).Where(ScaleExchange.LocalAddress).Distinct();
         foreach (var address in directCandidates)
         {
             token.ThrowIfCancellationRequested();
-            if (await identity(address, token) == saved.HardwareAddress)
-                matches.Add(address);
+            try
+            {
+                if (await identity(address, token) == saved.HardwareAddress)
+                    matches.Add(address);
+            }
+            catch (ScaleNetworkException) { }
         }
         token.ThrowIfCancellationRequested();
         // Zero matches or more than one match are both refused. Only the address changes in the

@@ -7,8 +7,9 @@ public sealed class WeightWorkCoordinator
     public static readonly TimeSpan RequestBudget = TimeSpan.FromSeconds(9);
 
     CancellationTokenSource? backgroundCancellation;
+    bool requesting;
     public Task Background { get; private set; } = Task.CompletedTask;
-    public bool Busy => !Background.IsCompleted;
+    public bool Busy => requesting || !Background.IsCompleted;
 
     public void CancelBackground() => backgroundCancellation?.Cancel();
 
@@ -48,15 +49,21 @@ public sealed class WeightWorkCoordinator
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(shutdown);
         cancel.CancelAfter(budget ?? RequestBudget);
         CancelBackground();
-        // The wait counts against the same budget, which is 9 seconds by default. A background
-        // task that ignores cancellation therefore makes the request fail rather than overlap with
-        // it.
-        await Background.WaitAsync(cancel.Token);
-        cancel.Token.ThrowIfCancellationRequested();
-        var result = await operation(cancel.Token);
-        // A result that arrives after the deadline or after shutdown is discarded rather than
-        // returned.
-        cancel.Token.ThrowIfCancellationRequested();
-        return result;
+        // The request counts as busy until it ends, so no background work starts beside it.
+        requesting = true;
+        try
+        {
+            // The wait counts against the same budget, which is 9 seconds by default. A background
+            // task that ignores cancellation therefore makes the request fail rather than overlap with
+            // it.
+            await Background.WaitAsync(cancel.Token);
+            cancel.Token.ThrowIfCancellationRequested();
+            var result = await operation(cancel.Token);
+            // A result that arrives after the deadline or after shutdown is discarded rather than
+            // returned.
+            cancel.Token.ThrowIfCancellationRequested();
+            return result;
+        }
+        finally { requesting = false; }
     }
 }

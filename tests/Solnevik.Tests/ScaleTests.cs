@@ -92,6 +92,11 @@ public class ScaleTests
         Assert.True(unbound.NeedsBinding && !unbound.IsNew && unbound.Item.LfCode == 1 && unbound.Changed);
         Assert.NotNull(ScaleExchange.ExistingBindingRequest(Catalogue(), [unbound]));
         Assert.Equal(1, ScaleExchange.Preview(Catalogue(Item(0, "Fig", 100)), scale.Read(), 0).Single().LabelId);
+
+        // Protocol 1 matches the code the scale keeps without its leading zeros.
+        var plum = Item(42, "Plum", 100);
+        scale.Add(plum);
+        Assert.Equal("", ScaleExchange.Preview(Catalogue(plum) with { Protocol = 1 }, scale.Read()).Single().Problem);
     }
 
     private static ScaleAutoQueue Queue(string directory, FakeScale scale, Func<ScaleCatalogue> catalogue, Func<DateTimeOffset> clock) =>
@@ -203,6 +208,30 @@ public class ScaleTests
         await Assert.ThrowsAsync<InvalidDataException>(() => WeightReconnect.Resolve(saved, Identities([]), Discover("192.168.1.90"), default));
         await Assert.ThrowsAsync<InvalidDataException>(() => WeightReconnect.Resolve(saved,
             Identities(new() { ["192.168.1.90"] = "0A1B2C3D4E5F", ["192.168.1.91"] = "0A1B2C3D4E5F" }), Discover("192.168.1.90", "192.168.1.91"), default));
+        // An endpoint the network cannot reach does not stop the search for the saved scale.
+        var unreachable = await WeightReconnect.Resolve(saved, (a, _) => a switch
+        {
+            "192.168.1.90" => throw new ScaleNetworkException("routed-via-gateway", ""),
+            _ => Identities(new() { ["192.168.1.91"] = "0A1B2C3D4E5F" })(a, default),
+        }, Discover("192.168.1.90", "192.168.1.91"), default);
+        Assert.Equal("192.168.1.91", unreachable.Address);
+        // A device record without a hardware address carries no verification over.
+        Assert.Equal(0, new ScaleDeviceConnection("shop1", "device1", "192.168.1.87", "", null).Apply(null).VerifiedVersion);
+    }
+
+    [Fact]
+    public async Task LiveWeighingKeepsBackgroundWorkOut()
+    {
+        var work = new WeightWorkCoordinator();
+        var weighing = new TaskCompletionSource<int>();
+        var request = work.Request(_ => weighing.Task, default);
+        var started = 0;
+        work.StartBackground(_ => { started++; return Task.CompletedTask; }, default, _ => { });
+        Assert.Equal(0, started);
+        weighing.SetResult(1250);
+        Assert.Equal(1250, await request);
+        work.StartBackground(_ => { started++; return Task.CompletedTask; }, default, _ => { });
+        Assert.Equal(1, started);
     }
 
     [Fact]
