@@ -141,11 +141,11 @@ internal sealed partial class MainWindow : Form
             }
             var id = recovery.GetString();
             var text = wire.GetString();
-            // TryReserve comes before the text check and before sending, so one recovery id is
+            // TryReserve comes after the text check and before sending, so one recovery id is
             // posted at most once at a time; every path after a successful reservation calls
             // Complete.
-            if (string.IsNullOrWhiteSpace(id) || !DiagnosticChannel.Runtime.TryReserve(id)
-                || string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(text)
+                || !DiagnosticChannel.Runtime.TryReserve(id))
             {
                 return;
             }

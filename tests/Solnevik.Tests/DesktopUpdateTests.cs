@@ -90,11 +90,11 @@ public class DesktopUpdateTests
         using var folder = new TempFolder();
         var posts = new List<(string Body, string? Event, string? Context)>();
         var status = 200;
-        string id = "r1", accepted = "";
+        string id = "r1", accepted = "", message = "render-crash";
         using var page = new TestPage();
         page.Answer = (method, input) => method switch
         {
-            "nativeRecovery" => new { id, message = "render-crash", shopId = "shop1", deviceId = "device1", cashierId = "cashier1" },
+            "nativeRecovery" => new { id, message, shopId = "shop1", deviceId = "device1", cashierId = "cashier1" },
             "diagnosticContext" => DesktopTests.Till(),
             "nativeDiagnostics" => new { accepted = input!["events"]!.AsArray().Select(e => e!["id"]!.GetValue<string>()).Where(e => e == accepted).ToArray() },
             _ => null,
@@ -131,7 +131,10 @@ public class DesktopUpdateTests
         SolnevikServer.Origin = new Uri($"http://127.0.0.1:{TestEnvironment.FreePort()}/");
         try { await Invoke(window, "SendNativeDiagnostics"); }
         finally { SolnevikServer.Origin = origin; }
-        foreach (var freed in new[] { "r2", "r3" })
+        // An event without text is not taken either.
+        (id, message) = ("r4", " ");
+        await Invoke(window, "SendNativeDiagnostics");
+        foreach (var freed in new[] { "r2", "r3", "r4" })
         {
             Assert.True(DiagnosticChannel.Runtime.TryReserve(freed), freed);
             DiagnosticChannel.Runtime.Complete(freed, false);
