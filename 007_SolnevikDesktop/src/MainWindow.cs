@@ -376,6 +376,7 @@ internal sealed partial class MainWindow : Form
         catch (OperationCanceledException)
         {
             Restore(previousStates);
+            updating = false;
         }
         catch (Exception exception)
         {
