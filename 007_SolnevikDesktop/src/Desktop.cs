@@ -26,9 +26,9 @@ internal static class ReceiptBackup{private const string Marker=".solnevik-recei
  // In test mode with a loopback origin, folders under a ".local" directory skip the device checks.
  if(options.Test&&options.Origin.IsLoopback&&full.Contains(Path.DirectorySeparatorChar+".local"+Path.DirectorySeparatorChar))return;
  // A network share must belong to another machine: the machine name, loopback names and any host
- // resolving to one of this computer's own addresses are refused. A local path must be on a
- // removable drive.
- if(full.StartsWith(@"\\")){var host=full[2..].Split('\\')[0];var local=host.Equals(Environment.MachineName,StringComparison.OrdinalIgnoreCase)||host is "localhost" or "." or "127.0.0.1" or "::1";if(local)throw new IOException("Выберите другое устройство");if(Dns.GetHostAddresses(host).Intersect(Dns.GetHostAddresses(Dns.GetHostName())).Any())throw new IOException("Папка находится на этом компьютере");}
+ // resolving to a loopback address or to one of this computer's own addresses are refused. A local
+ // path must be on a removable drive.
+ if(full.StartsWith(@"\\")){var host=full[2..].Split('\\')[0];var local=host.Equals(Environment.MachineName,StringComparison.OrdinalIgnoreCase)||host is "localhost" or "." or "127.0.0.1" or "::1";if(local)throw new IOException("Выберите другое устройство");var addresses=Dns.GetHostAddresses(host);if(addresses.Any(IPAddress.IsLoopback)||addresses.Intersect(Dns.GetHostAddresses(Dns.GetHostName())).Any())throw new IOException("Папка находится на этом компьютере");}
  else if(new DriveInfo(Path.GetPathRoot(full)!).DriveType!=DriveType.Removable)throw new IOException("Нужен съёмный USB-носитель или папка другого компьютера по сети");}
  /// <summary>
  /// The key must be 32 bytes (AES-256) and the text at most 32,000,000 UTF-8 bytes. A fresh random

@@ -218,7 +218,7 @@ internal sealed class EquipmentConnectDialog:Form
     private async Task Run()
     {
         // Each cycle resets all pairing state, so nothing from the previous attempt carries over.
-        ClearReading();requested=null;selected=null;candidates.Clear();choices.Controls.Clear();
+        ClearReading();requested=null;selected=null;candidates.Clear();while(choices.Controls.Count>0)choices.Controls[0].Dispose();choices.Enabled=true;
         completed=rejected=false;catalogueConnection=null;explicitAddress=null;retry.Visible=false;cancel.Text="Отмена";
         using CancellationTokenSource cancellation=new(TimeSpan.FromMinutes(2));operation=cancellation;
         CancellationToken token=cancellation.Token;
@@ -360,7 +360,8 @@ internal sealed class EquipmentConnectDialog:Form
                     {
                         heading.Text="Какие весы подключить?";
                         status.Text="Сравните показание с дисплеем. Если числа одинаковые, измените груз на нужных весах.";
-                        choices.Controls.Clear();
+                        // The last round's buttons are disposed, not just removed, so their handles do not pile up.
+                        while(choices.Controls.Count>0)choices.Controls[0].Dispose();
                         for(int i=0;i<values.Count;i++)
                         {
                             var item=values[i];Button other=MainWindow.CreateActionButton(
@@ -370,7 +371,7 @@ internal sealed class EquipmentConnectDialog:Form
                         }
                     }
                     if(selected is null)continue;
-                    choices.Controls.Clear();choices.Enabled=true;
+                    while(choices.Controls.Count>0)choices.Controls[0].Dispose();choices.Enabled=true;
                 }
                 int weight=await Read(selected,token);
                 // A confirmation counts only if a fresh read, taken under 5 s after the click,

@@ -688,8 +688,8 @@ internal sealed partial class MainWindow : Form
     private void ShowNotice(string text, bool retry = true)
     {
         message.Text = text;
-        // Old actions are cleared first so repeated notices do not pile up buttons.
-        actions.Controls.Clear();
+        // Old actions are disposed first so repeated notices do not pile up buttons or their handles.
+        while (actions.Controls.Count > 0) actions.Controls[0].Dispose();
         if (retry)
         {
             AddAction(actions, "Повторить запуск", async () => await Retry());
