@@ -63,6 +63,7 @@ public sealed class UpdateClient : IDisposable
     public async Task Download(Release release, string file, IProgress<int> progress, CancellationToken token)
     {
         release.Validate();
+        var created = false;
         try
         {
             using var response = await client.GetAsync(new Uri(Release.Origin, release.Url),
@@ -76,6 +77,7 @@ public sealed class UpdateClient : IDisposable
             // CreateNew fails if the file already exists, so an earlier download is never
             // overwritten or appended to.
             using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            created = true;
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var buffer = new byte[65536];
             long size = 0;
@@ -99,8 +101,9 @@ public sealed class UpdateClient : IDisposable
         }
         catch
         {
-            // Any failure, including cancellation, removes the partial file so it is never run.
-            File.Delete(file);
+            // Any failure, including cancellation, removes the partial file this call created so it
+            // is never run; a file that was there before is left alone.
+            if (created) File.Delete(file);
             throw;
         }
     }

@@ -77,9 +77,10 @@ public static class UpdateRunner
         catch (ArgumentException) { return; }
         using (process)
         {
-            // A start time that does not match means the id was reused by another process, so
-            // there is nothing to wait for.
-            if (process.StartTime.ToUniversalTime().Ticks != started) return;
+            // A start time that does not match means the id was reused by another process, and one
+            // that cannot be read means the process has exited, so there is nothing to wait for.
+            try { if (process.StartTime.ToUniversalTime().Ticks != started) return; }
+            catch (InvalidOperationException) { return; }
             // Waiting is capped at 60 seconds; after that a timeout exception propagates.
             await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
         }
