@@ -73,9 +73,9 @@ public sealed class Agent
     {
         foreach (var (jobId, result) in agentState.Outbox())
         {
-            try { await api.Result(device.Token, jobId, result, stop); }
+            try { await api.Result(device.Token, jobId, result, stop); localLog.Write("result.sent", new { jobId, result.State }); }
             catch (ApiException error) when (error.Status is HttpStatusCode.NotFound or HttpStatusCode.Conflict) { localLog.Write("result.refused", new { jobId, error.Code }); }
-            agentState.Delivered(jobId); localLog.Write("result.sent", new { jobId, result.State });
+            agentState.Delivered(jobId);
         }
     }
     private async Task Step(RemoteApi api, AgentState.Device device, CancellationToken stop)
