@@ -16,7 +16,7 @@ internal sealed partial class MainWindow
         var owner = shop is not null && device is not null ? (shop, device) : await WeightContext(token);
         if (WeightConnection.ReadFor(options.DataDirectory, owner.Item1, owner.Item2) is null) return null;
         if (readWeight)
-            await restoreWeightContext(owner, token);
+            await RestoreWeightContext(owner, token);
         else
         {
             await RestoreWeight(owner.Item1, owner.Item2, refresh, token);
@@ -71,7 +71,7 @@ internal sealed partial class MainWindow
                 Text = $"{connection.Model} · {connection.Address} · № {connection.Identity.SerialNum}" +
                     (connection.Id == selected ? " · по умолчанию" : "")
             });
-            AddAction(body, "Проверить связь", () => checkTerminal(generation, shop, device, dialog, connection));
+            AddAction(body, "Проверить связь", () => CheckTerminal(generation, shop, device, dialog, connection));
         }
         body.Controls.Add(new Label { AutoSize = true, Text = "IP-адрес терминала Kaspi в сети кассы" });
         var address = new TextBox { Width = 280, AccessibleName = "IP-адрес терминала" };
@@ -80,8 +80,8 @@ internal sealed partial class MainWindow
         model.Items.AddRange(["Kaspi POS", "Kaspi Smart POS"]);
         model.SelectedIndex = 0;
         body.Controls.Add(model);
-        AddAction(body, "Подключить", () => connectTerminal(generation, shop, device, dialog, address, model));
-        AddAction(body, "Закрыть", () => closeDialog(dialog));
+        AddAction(body, "Подключить", () => ConnectTerminal(generation, shop, device, dialog, address, model));
+        AddAction(body, "Закрыть", () => CloseDialog(dialog));
         // The payment cycle waits while terminals are configured.
         var wasOpen = menuOpen;
         menuOpen = true;

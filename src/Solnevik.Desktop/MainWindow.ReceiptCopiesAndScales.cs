@@ -389,7 +389,7 @@ internal sealed partial class MainWindow : Form
         if (pageGeneration != generation || menuOpen || closing || updating || notice.Visible) return false;
         var response = await CallPage("weightRequest", token: token);
         return response.HasValue && response.Value.ValueKind == JsonValueKind.Object &&
-            response.Value.TryGetProperty("id", out var currentID) && currentID.GetString() == id &&
+            response.Value.TryGetProperty("id", out var currentId) && currentId.GetString() == id &&
             response.Value.TryGetProperty("captureId", out var currentCapture) && currentCapture.GetString() == capture;
     }
 

@@ -19,7 +19,7 @@ namespace Solnevik.Desktop;
 
 internal sealed partial class MainWindow : Form
 {
-    private async Task<WorkerResponse> readWeight(
+    private async Task<WorkerResponse> ReadWeight(
         string shop, string device, string capture, string id, CancellationToken activeToken)
     {
         // Weighing is refused while goods are being sent to the scales, so a read never overlaps
@@ -72,7 +72,7 @@ internal sealed partial class MainWindow : Form
         return response;
     }
 
-    private async Task restoreWeightContext(
+    private async Task RestoreWeightContext(
         (string Shop, string Device) owner, CancellationToken token)
     {
         await RestoreWeight(owner.Shop, owner.Device, true, token);
@@ -82,16 +82,16 @@ internal sealed partial class MainWindow : Form
         restoredWeightContext = owner;
     }
 
-    private static bool hasEvent(NativeEvent[] events, string id) =>
+    private static bool HasEvent(NativeEvent[] events, string id) =>
         events.Any(e => e.Id == id);
 
-    private static Task closeDialog(Form dialog)
+    private static Task CloseDialog(Form dialog)
     {
         dialog.Close();
         return Task.CompletedTask;
     }
 
-    private async Task checkTerminal(
+    private async Task CheckTerminal(
         int generation, string shop, string device, Form dialog, TerminalConnection connection)
     {
         try
@@ -118,7 +118,7 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    private async Task connectTerminal(
+    private async Task ConnectTerminal(
         int generation, string shop, string device, Form dialog, TextBox address, ComboBox model)
     {
         try

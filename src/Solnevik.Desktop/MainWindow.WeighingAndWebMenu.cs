@@ -72,10 +72,10 @@ internal sealed partial class MainWindow : Form
             WeightConnection? connection = null;
 
             // Assigns the outer connection so the catch blocks can log the address that was tried.
-            async Task<WorkerResponse> ReadWeight(CancellationToken activeToken)
+            async Task<WorkerResponse> ReadForRequest(CancellationToken activeToken)
             {
                 connection = WeightConnection.ReadFor(options.DataDirectory, shop!, device!);
-                return await readWeight(shop!, device!, capture ?? "", id!, activeToken);
+                return await ReadWeight(shop!, device!, capture ?? "", id!, activeToken);
             }
 
             try
@@ -85,8 +85,8 @@ internal sealed partial class MainWindow : Form
                     // Without a capture id the read is unguarded; otherwise the guard checks that
                     // this request is still current for its id, capture and page generation.
                     if (string.IsNullOrEmpty(capture))
-                        return await ReadWeight(token);
-                    return await WeightCaptureGuard.Run(ReadWeight,
+                        return await ReadForRequest(token);
+                    return await WeightCaptureGuard.Run(ReadForRequest,
                         check => CurrentWeightRequest(id, capture, generation, check), token);
                 }, scaleShutdown.Token);
             }
