@@ -269,7 +269,7 @@ internal sealed class EquipmentConnectDialog:Form
             ScaleDiagnosticLog.Record(options.DataDirectory,"pairing","candidates",requestedAddress,
                 $"Known={known.Length}; candidates={addresses.Length}");
             await CheckContext(token);List<string> failures=[];var attempted=new HashSet<string>();
-            async Task collect(string[] found)
+            async Task Collect(string[] found)
             {
                 // Each pass keeps only local, distinct, untried addresses in ordinal order. The
                 // fallback search therefore never retries an address that already failed.
@@ -308,14 +308,14 @@ internal sealed class EquipmentConnectDialog:Form
                     }
                 }
             }
-            await collect(addresses);
+            await Collect(addresses);
             // If only known addresses were tried and none answered, a network search follows once.
             // This is skipped when a manual IP was given or a search was forced.
             if(candidates.Count==0&&requestedAddress is null&&!forceSearch&&known.Length>0)
             {
                 await CheckContext(token);
                 status.Text="Сохранённый адрес не отвечает. Ищем весы в сети кассы…";
-                await collect(await discover(token));
+                await Collect(await discover(token));
             }
             await CheckContext(token);
             if(candidates.Count==0)
@@ -364,10 +364,10 @@ internal sealed class EquipmentConnectDialog:Form
                         while(choices.Controls.Count>0)choices.Controls[0].Dispose();
                         for(int i=0;i<values.Count;i++)
                         {
-                            var item=values[i];Button other=MainWindow.CreateActionButton(
+                            var item=values[i];Button choice=MainWindow.CreateActionButton(
                                 $"Весы {i+1} · {item.Weight/1000m:0.000} кг");
-                            other.Click+=(_,_)=>{explicitAddress=item.Connection.Address;choices.Enabled=false;};
-                            choices.Controls.Add(other);
+                            choice.Click+=(_,_)=>{explicitAddress=item.Connection.Address;choices.Enabled=false;};
+                            choices.Controls.Add(choice);
                         }
                     }
                     if(selected is null)continue;
@@ -377,10 +377,10 @@ internal sealed class EquipmentConnectDialog:Form
                 // A confirmation counts only if a fresh read, taken under 5 s after the click,
                 // still equals the confirmed value and is at least 100 g. Otherwise requested is
                 // cleared and the cashier has to confirm again.
-                if(requested is int id)
+                if(requested is int confirmedWeight)
                 {
                     bool fresh=Environment.TickCount64-requestedAt<5000;requested=null;
-                    if(fresh&&weight==id&&weight>=100)
+                    if(fresh&&weight==confirmedWeight&&weight>=100)
                     {
                         await CheckContext(token);
                         // The saved record is compared again just before writing, so a change made

@@ -163,7 +163,7 @@ internal sealed partial class MainWindow : Form
                 ClientDiagnostics.EncodeHeader(context.Json()));
             try
             {
-                using var response = await WebSocketGateway.Client.SendAsync(request);
+                using var response = await TillConnections.Client.SendAsync(request);
                 var accepted = response.IsSuccessStatusCode;
                 DiagnosticChannel.Runtime.Complete(id, accepted);
                 if (accepted)
@@ -350,7 +350,7 @@ internal sealed partial class MainWindow : Form
         {
             var update = new Solnevik.Update.Updater();
             await update.Stage(release, updateShutdown.Token, new Progress<int>(ReportDownload));
-            WebSocketGateway.ReleaseEquipment();
+            TillConnections.ReleaseEquipment();
             if (initialized)
             {
                 await CallPage("prepareClose", null);

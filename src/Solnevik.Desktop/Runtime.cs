@@ -80,7 +80,7 @@ internal static class StoreLock
 }
 
 /// <summary>The till's shared HTTP client and the equipment it holds for the page.</summary>
-internal static class WebSocketGateway
+internal static class TillConnections
 {
     private static readonly List<Func<Task>> equipment = [];
 

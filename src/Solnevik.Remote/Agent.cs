@@ -127,7 +127,7 @@ public sealed class Agent
         });
         // The filter on stop lets a shutdown cancellation escape uncaught, so no result is
         // recorded for a job interrupted by the agent stopping.
-        try { var assistant = await jobExecutor.Run(check, run.Token); var i = 0; var masked = Redactor.MaskJson(assistant, device.Token, ref i); result = new ResultDto("succeeded", masked, null); }
+        try { var output = await jobExecutor.Run(check, run.Token); var i = 0; var masked = Redactor.MaskJson(output, device.Token, ref i); result = new ResultDto("succeeded", masked, null); }
         catch (OperationCanceledException) when (!stop.IsCancellationRequested) { result = new ResultDto(check.Risk == "read" || cancelledByServer ? "failed" : "unknown", null, cancelledByServer ? "Отменено" : $"Не уложилось в {job.RunSeconds} с" + (check.Risk == "read" ? "" : ": исход неизвестен, проверьте состояние")); }
         catch (OperationFailed error) { result = new ResultDto("failed", null, Redactor.Mask(error.Message,device.Token).Item1); }
         catch (Exception error) when (!stop.IsCancellationRequested) { result = new ResultDto(check.Risk == "read" ? "failed" : "unknown", null, Redactor.Mask(error.GetType().Name + ": " + error.Message, device.Token).Item1); }

@@ -10,9 +10,9 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
-        var cp = new UTF8Encoding(false);
-        Console.OutputEncoding = cp;
-        Console.InputEncoding = cp;
+        var utf8 = new UTF8Encoding(false);
+        Console.OutputEncoding = utf8;
+        Console.InputEncoding = utf8;
 
         // The only accepted argument switches to the line-based weight session server; any other
         // argument count exits with 1 below.

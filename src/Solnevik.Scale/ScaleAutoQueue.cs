@@ -221,11 +221,11 @@ public sealed class ScaleAutoQueue(
             if(selected.Any(p=>p.ExpectedHash.Length!=64||!p.ExpectedHash.All(char.IsAsciiHexDigit)))
                 throw new InvalidDataException("Обновите модуль весов: для автоотправки нужна проверка полного содержимого записи");
             await Fresh(c);
-            var missing2 = selected.Where(p=>p.NeedsBinding).ToArray();
-            if(missing2.Length>0){
+            var unbound = selected.Where(p=>p.NeedsBinding).ToArray();
+            if(unbound.Length>0){
                 await writePage("reserveScaleItems", new {
                     c.ShopId,c.DeviceId,c.Format,c.Prefix,
-                    Items=missing2.Select(p=>new{p.Item.ProductId,p.Item.LfCode,p.Item.Code,p.Item.Name,p.Item.Price,p.CreationHash,p.Item.PendingHashes}).ToArray()});
+                    Items=unbound.Select(p=>new{p.Item.ProductId,p.Item.LfCode,p.Item.Code,p.Item.Name,p.Item.Price,p.CreationHash,p.Item.PendingHashes}).ToArray()});
                 var reserved=await Read();
                 if(Context(reserved)!=Context(c))throw new InvalidDataException("Настройки кассы изменились");
                 selected = selected.Select(p=>{

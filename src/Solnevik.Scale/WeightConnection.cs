@@ -44,8 +44,8 @@ public sealed record WeightConnection(
         string directory, string shop, string device)
     {
         var connection = ReadLegacyFor(directory, shop, device);
-        var device_saved = ScaleDeviceConnection.Read(directory, shop, device);
-        return device_saved?.Apply(connection) ?? connection;
+        var deviceRecord = ScaleDeviceConnection.Read(directory, shop, device);
+        return deviceRecord?.Apply(connection) ?? connection;
     }
 
     static WeightConnection? ReadLegacyFor(
