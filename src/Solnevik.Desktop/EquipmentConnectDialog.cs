@@ -296,7 +296,7 @@ internal sealed class EquipmentConnectDialog:Form
                         // address; an unknown address gets the bundled driver name.
                         string? selectedDriver=saved?.Address==address?saved.DriverDirectory:
                             catalogueSettings?.Address==address?catalogueSettings.DriverDirectory:
-                                "solnevik-bundled-rongta-v1";
+                                RongtaBundle.Bundled;
                         var connection=new WeightConnection(owner.Shop,owner.Device,address,
                             selectedDriver,0,null,identity);
                         candidates.Add((connection,await Read(connection,token)));

@@ -28,7 +28,7 @@ internal static class Program
         using var instance=new Mutex(true,options.MutexName,out var owned);
         if(!owned)
         {
-            var hwnd=FindWindow(null,"Solnevik — касса магазина");
+            var hwnd=FindWindow(null,MainWindow.WindowTitle);
             // Command 9 restores a minimised window before it is brought to the front.
             if(hwnd!=IntPtr.Zero){ShowWindow(hwnd,9);SetForegroundWindow(hwnd);}
             return;

@@ -396,7 +396,7 @@ internal sealed class ScaleDialog : Form
       settings = null;
       // Without saved settings for this shop, the bundled driver folder is the default, unless a
       // stored weight connection for this shop and device overrides it.
-      folder.Text = "solnevik-bundled-rongta-v1";
+      folder.Text = RongtaBundle.Bundled;
       WeightConnection? device = null;
       try
       {

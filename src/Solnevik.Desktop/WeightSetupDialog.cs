@@ -127,7 +127,7 @@ internal sealed class WeightSetupDialog : Form
                 if (saved?.ShopId == owner.ShopId && saved.DeviceId == owner.DeviceId)
                 {
                     address.Text = saved.Address;
-                    folder.Text = saved.DriverDirectory == "solnevik-bundled-rongta-v1" ? "" : saved.DriverDirectory;
+                    folder.Text = saved.DriverDirectory == RongtaBundle.Bundled ? "" : saved.DriverDirectory;
                     status.Text = saved.CanWeigh
                         ? "Подключение сохранено. Здесь можно выполнить полную проверку нуля, двух грузов и тары."
                         : "Подключение сохранено. Для включения веса в чеке подтвердите показание через «Оборудование» или пройдите полную проверку здесь.";
@@ -136,7 +136,7 @@ internal sealed class WeightSetupDialog : Form
                     (sync.AutoDeviceId == "" || sync.AutoDeviceId == owner.DeviceId))
                 {
                     address.Text = sync.Address;
-                    folder.Text = sync.DriverDirectory == "solnevik-bundled-rongta-v1" ? "" : sync.DriverDirectory;
+                    folder.Text = sync.DriverDirectory == RongtaBundle.Bundled ? "" : sync.DriverDirectory;
                     status.Text = "Используем адрес из настройки товаров. Чтение веса нужно проверить отдельно.";
                 }
                 else status.Text = "Нажмите «Найти весы». Если поиск не поможет, адрес можно указать в расширенных настройках.";
@@ -170,7 +170,7 @@ internal sealed class WeightSetupDialog : Form
     /// An empty folder selects the built-in driver marker. Loading a saved record maps that marker
     /// back to an empty field.
     /// </summary>
-    private string Driver => string.IsNullOrWhiteSpace(folder.Text) ? "solnevik-bundled-rongta-v1" : folder.Text.Trim();
+    private string Driver => string.IsNullOrWhiteSpace(folder.Text) ? RongtaBundle.Bundled : folder.Text.Trim();
 
     private void Reset()
     {

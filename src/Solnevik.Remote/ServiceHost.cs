@@ -43,29 +43,28 @@ internal static class ServiceHost
 
     private static void Report(int state, int exitCode = 0, int waitHint = 0)
     {
-        status.Type = SERVICE_START; // SERVICE_WIN32_OWN_PROCESS
+        status.Type = Native.SERVICE_WIN32_OWN_PROCESS;
         status.State = state;
         status.ExitCode = exitCode;
         status.WaitHint = waitHint;
-        // 5 is the stop flag (1) combined with the shutdown flag (4); pending and stopped states
-        // accept no controls.
-        status.Accepted = state == 4 ? 5 : 0; // стоп+выключение принимаем только в Running
+        // Pending and stopped states accept no controls.
+        status.Accepted = state == Native.SERVICE_RUNNING ? Native.SERVICE_ACCEPT_STOP | Native.SERVICE_ACCEPT_SHUTDOWN : 0; // стоп+выключение принимаем только в Running
         // Checkpoint resets to 0 in stopped and running and grows by one on each pending report,
         // so the first pending report after a reset sends 1 and the next sends 2.
-        status.CheckPoint = state is 1 or 4 ? 0 : status.CheckPoint + 1;
+        status.CheckPoint = state is Native.SERVICE_STOPPED or Native.SERVICE_RUNNING ? 0 : status.CheckPoint + 1;
         Native.SetServiceStatus(handle, ref status);
     }
 
     private static int Handler(int control, int eventType, IntPtr data, IntPtr context)
     {
-        if (control is 1 or 5) // SERVICE_CONTROL_STOP / SHUTDOWN
+        if (control is Native.SERVICE_CONTROL_STOP or Native.SERVICE_CONTROL_SHUTDOWN)
         {
             // Stop-pending is reported before cancelling, so the SCM sees the transition before
             // the work starts unwinding.
-            Report(3, 0, 15000); // stop-pending; SCM увидит новый checkpoint
+            Report(Native.SERVICE_STOP_PENDING, 0, 15000); // SCM увидит новый checkpoint
             stop.Cancel();
         }
-        else if (control == 4) // INTERROGATE: вернуть текущий статус
+        else if (control == Native.SERVICE_CONTROL_INTERROGATE) // вернуть текущий статус
             Native.SetServiceStatus(handle, ref status);
         return 0;
     }
@@ -75,11 +74,11 @@ internal static class ServiceHost
         // The handler delegate is passed as a raw pointer, so the static field must keep it
         // reachable while the service runs.
         handle = Native.RegisterServiceCtrlHandlerEx(Name, Marshal.GetFunctionPointerForDelegate(handlerDelegate!), IntPtr.Zero);
-        Report(2, 0, 10000); // start-pending: работа должна начаться до waitHint
+        Report(Native.SERVICE_START_PENDING, 0, 10000); // работа должна начаться до waitHint
         var running = Task.Run(() => body!(stop.Token));
         // Running is reported as soon as the task is queued, without waiting for the work to
         // finish initializing.
-        Report(4, 0, 0);
+        Report(Native.SERVICE_RUNNING, 0, 0);
         int exit = 0;
         try { running.GetAwaiter().GetResult(); }
         catch (OperationCanceledException) { }
@@ -88,12 +87,12 @@ internal static class ServiceHost
         // остановке (1067 или код ошибки) и выходим с ненулевым кодом.
         if (!stop.IsCancellationRequested)
         {
-            Report(1, exit == 0 ? 1067 : exit);
+            Report(Native.SERVICE_STOPPED, exit == 0 ? 1067 : exit);
             // Exiting with a nonzero code after the stopped report lets the SCM apply its failure
             // recovery actions.
             Environment.Exit(1);
         }
-        Report(1, exit); // остановка по запросу: чистая остановка
+        Report(Native.SERVICE_STOPPED, exit); // остановка по запросу: чистая остановка
     }
 
     /// <summary>Состояние службы по SCM (для диагностики).</summary>
@@ -150,16 +149,16 @@ internal static class ServiceHost
         {
             // The stop is skipped when the service is already stopped or its status cannot be
             // read; restart then goes straight to start.
-            if (action is "stop" or "restart" && Native.QueryServiceStatus(service, out var status) && status.State != 1)
+            if (action is "stop" or "restart" && Native.QueryServiceStatus(service, out var status) && status.State != Native.SERVICE_STOPPED)
             {
-                if (!Native.ControlService(service, 1 /*STOP*/, out _))
+                if (!Native.ControlService(service, Native.SERVICE_CONTROL_STOP, out _))
                 {
                     int error = Marshal.GetLastWin32Error();
                     // 1062 means the service was not running, so it is tolerated and the wait for
                     // stopped still runs.
                     if (error != 1062 /*NOT_ACTIVE*/) throw new OperationFailed("Не удалось остановить: " + new Win32Exception(error).Message);
                 }
-                await WaitState(service, name, 1, cancel);
+                await WaitState(service, name, Native.SERVICE_STOPPED, cancel);
             }
             if (action is "start" or "restart")
             {
@@ -170,7 +169,7 @@ internal static class ServiceHost
                     // for running still runs.
                     if (error != 1056 /*ALREADY_RUNNING*/) throw new OperationFailed("Не удалось запустить: " + new Win32Exception(error).Message);
                 }
-                await WaitState(service, name, 4, cancel);
+                await WaitState(service, name, Native.SERVICE_RUNNING, cancel);
             }
             return Native.QueryServiceStatus(service, out var final) ? StateName(final.State) : "unknown";
         }

@@ -157,7 +157,7 @@ internal sealed class RongtaDriver : IScaleTransport, IDisposable
         if (GetACP() != 1251) throw new InvalidDataException("Для этого драйвера Rongta нужна русская системная кодировка Windows-1251. Обратитесь к настройщику кассы; настройки Windows автоматически не меняются.");
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         ansi = Encoding.GetEncoding(1251, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
-        var bundled = directory == "solnevik-bundled-rongta-v1";
+        var bundled = directory == RongtaBundle.Bundled;
         if (bundled) directory = Path.Combine(AppContext.BaseDirectory, "Rongta");
         RongtaBundle.Validate(directory, bundled);
         var libraryPath = Path.Combine(directory, "rtslabelscale.dll");
