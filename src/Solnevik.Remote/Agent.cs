@@ -44,7 +44,7 @@ public sealed class Agent
             if (device.State is "revoked" or "disabled") { Status = device.State == "revoked" ? "устройство отключено" : "выключено"; await Pause(RevokedPause, stop); continue; }
             // Captures the device's revocation stamp now, so a pause ends early as soon as
             // AgentState reports a different change time, e.g. after re-pairing.
-            Func<bool> deviceChanged = () => agentState.DeviceChangedAt != (device.TokenRevokedAt is { } at ? (DateTime?)at : null);
+            Func<bool> deviceChanged = () => agentState.DeviceChangedAt != device.TokenRevokedAt;
             try { await Step(apiFactory(new Uri(device.Server)), device, stop); failures = 0; }
             catch (ApiException error) when (error.Status == HttpStatusCode.NotFound && error.Code == "device_revoked") { Status = "устройство отключено"; await Pause(RevokedPause, stop, deviceChanged); }
             catch (ApiException error) { Status = Redactor.Mask(error.Message, device.Token).Item1; await Pause(Backoff[Math.Min(failures++, Backoff.Length - 1)], stop, deviceChanged); }

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net;
 using System.Threading;
-using Solnevik.Scale;
 
 namespace Solnevik.Scale;
 

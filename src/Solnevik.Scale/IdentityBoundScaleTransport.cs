@@ -1,16 +1,14 @@
 using System.Text.Json.Nodes;
-using Solnevik.Scale;
 
 namespace Solnevik.Scale;
 
 /// <summary>Revalidates the approved scale identity around protected transactions.</summary>
-public sealed class IdentityBoundScaleTransport(IScaleTransport inner, string expected, Func<string> identity): IScaleTransport
+public sealed class IdentityBoundScaleTransport(IScaleTransport transport, string approved, Func<string> current): IScaleTransport
 {
     /// <summary>
     /// The expected identity is fixed at construction, while the current one is read again through
     /// the delegate on every check.
     /// </summary>
-    IScaleTransport transport=inner; string approved=expected; Func<string>current=identity;
     void Check()=>ScaleNetworkAccess.RequireIdentity(approved,current());
     /// <summary>
     /// Checking both before and after catches a scale swapped during the transfer; an exception

@@ -19,10 +19,9 @@ internal static class Program
             var dir = Path.GetFullPath(args[0]);
             var request = JsonSerializer.Deserialize<UpdateRequest>(File.ReadAllText(Path.Combine(dir, "request.json"))) ?? throw new InvalidDataException();
             UpdateRunner.ValidateRequest(dir, request);
-            bool created;
             // Only one updater runs at a time; a second instance that fails to take the named
             // mutex exits without touching the request folder.
-            using var mutex = new Mutex(true, UpdateRunner.MutexName, out created);
+            using var mutex = new Mutex(true, UpdateRunner.MutexName, out var created);
             if (!created) { return; }
             using var window = new Form
             {
