@@ -28,10 +28,11 @@ internal sealed partial class MainWindow : Form
     // Их текст — API программы и книги сценариев UIA.
     public const string WindowTitle = "Solnevik — касса магазина";
     internal const string MenuTitle = "Меню Solnevik";
-    private readonly AppOptions options;    // v0.12.6: --disable-features=IntensiveWakeUpThrottling,
+    private readonly AppOptions options;
+    // --disable-features=IntensiveWakeUpThrottling,
     // CalculateNativeWinOcclusion для WebView2: помноженный отсчёт таймера,
     // остановка композитинга фоновых процессов и привязанных окон лишают сетевые
-    // обещания причины выполняться в бюджете (QA: AC-00e, Windows 10 и 11).
+    // обещания причины выполняться в бюджете (Windows 10 и 11).
     internal const string BackgroundArguments = "--disable-background-timer-throttling " +
         "--disable-renderer-backgrounding --disable-backgrounding-occluded-windows " +
         "--disable-features=IntensiveWakeUpThrottling,CalculateNativeWinOcclusion";
