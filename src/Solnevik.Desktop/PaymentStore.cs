@@ -42,8 +42,8 @@ internal sealed class PaymentStore : ITerminalJournal
         var temp=file+"."+Guid.NewGuid().ToString("N")+".tmp";
         try
         {
-            using(var b=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None))
-                {b.Write(bytes);b.Flush(true);}
+            using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None))
+                {stream.Write(bytes);stream.Flush(true);}
             if(File.Exists(file))File.Copy(file,file+".previous",true);
             // File.Move with overwrite replaces the journal in one step, so a crash leaves either
             // the old or the new journal, never a half-written one; the durable temp file and the
@@ -86,24 +86,24 @@ internal sealed class PaymentStore : ITerminalJournal
         var data=ProtectedData.Protect(ecdsa.ExportPkcs8PrivateKey(),entropy,DataProtectionScope.CurrentUser);
         // CreateNew fails if another caller created the key first, rather than replacing a key
         // that has already signed proofs.
-        using var s=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);
-        s.Write(data);s.Flush(true);return ecdsa;
+        using var stream=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);
+        stream.Write(data);stream.Flush(true);return ecdsa;
     }
-    internal string PublicKey(){using var e=Signer();return Convert.ToBase64String(e.ExportSubjectPublicKeyInfo());}
+    internal string PublicKey(){using var signer=Signer();return Convert.ToBase64String(signer.ExportSubjectPublicKeyInfo());}
     internal object Proof(TerminalOperation operation)
-    {using var e=Signer(false);var p=JsonSerializer.SerializeToUtf8Bytes(operation,PaymentJson.Options);
-        return new{payload=Convert.ToBase64String(p),
-            signature=Convert.ToBase64String(e.SignData(p,HashAlgorithmName.SHA256,DSASignatureFormat.Rfc3279DerSequence))};}
+    {using var signer=Signer(false);var payload=JsonSerializer.SerializeToUtf8Bytes(operation,PaymentJson.Options);
+        return new{payload=Convert.ToBase64String(payload),
+            signature=Convert.ToBase64String(signer.SignData(payload,HashAlgorithmName.SHA256,DSASignatureFormat.Rfc3279DerSequence))};}
     internal void Recover(JsonElement proof,string shop,string device,string intentId)
     {
-        using var e=Signer(false);
-        var p=Convert.FromBase64String(proof.GetProperty("payload").GetString()!);
-        if(!e.VerifyData(p,Convert.FromBase64String(proof.GetProperty("signature").GetString()!),HashAlgorithmName.SHA256,DSASignatureFormat.Rfc3279DerSequence))
+        using var signer=Signer(false);
+        var payload=Convert.FromBase64String(proof.GetProperty("payload").GetString()!);
+        if(!signer.VerifyData(payload,Convert.FromBase64String(proof.GetProperty("signature").GetString()!),HashAlgorithmName.SHA256,DSASignatureFormat.Rfc3279DerSequence))
             throw new InvalidDataException("Не подтверждён исходный журнал");
-        using var j=JsonDocument.Parse(p);if(!j.RootElement.TryGetProperty("protocolVersion",out var version)
+        using var document=JsonDocument.Parse(payload);if(!document.RootElement.TryGetProperty("protocolVersion",out var version)
             ||version.GetInt32()!=2)
             throw new InvalidDataException("Требуется журнал нового протокола");
-        var operation=JsonSerializer.Deserialize<TerminalOperation>(j.RootElement,PaymentJson.Options)!;
+        var operation=JsonSerializer.Deserialize<TerminalOperation>(document.RootElement,PaymentJson.Options)!;
         if(operation.Intent.ShopId!=shop||operation.Intent.DeviceId!=device||operation.Intent.Id!=intentId||
            operation.State is not("unknown"or"wait"or"success"or"fail"))
             throw new InvalidDataException("Журнал другой кассы");

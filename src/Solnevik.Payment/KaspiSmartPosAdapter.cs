@@ -89,8 +89,8 @@ public sealed class KaspiSmartPosAdapter : IPaymentTerminalAdapter, IDisposable
     /// </summary>
     private async Task<JsonElement> Request(string path, Dictionary<string,string>? query, bool auth, CancellationToken token, bool renewed = false)
     {
-        string q=query is null ? "" : "?"+string.Join('&',query.Select(p=>Uri.EscapeDataString(p.Key)+"="+Uri.EscapeDataString(p.Value)));
-        using HttpRequestMessage request=new(HttpMethod.Get,$"v2/{path}{q}"){ Version=HttpVersion.Version11, VersionPolicy=HttpVersionPolicy.RequestVersionExact};
+        string queryString=query is null ? "" : "?"+string.Join('&',query.Select(p=>Uri.EscapeDataString(p.Key)+"="+Uri.EscapeDataString(p.Value)));
+        using HttpRequestMessage request=new(HttpMethod.Get,$"v2/{path}{queryString}"){ Version=HttpVersion.Version11, VersionPolicy=HttpVersionPolicy.RequestVersionExact};
         // Closing the connection keeps every request on a fresh socket.
         request.Headers.ConnectionClose=true;
         if(auth)
@@ -125,8 +125,8 @@ public sealed class KaspiSmartPosAdapter : IPaymentTerminalAdapter, IDisposable
     {
         // Registration is unauthenticated; tokens are saved before the device check so they
         // survive a failure there.
-        JsonElement tok=await Request("register",new(){["name"]=candidate.CashierName},false,token);
-        connection=candidate with{Tokens=tok.Deserialize<TerminalTokens>(PaymentJson.Options)}; await persist(connection);
+        JsonElement tokens=await Request("register",new(){["name"]=candidate.CashierName},false,token);
+        connection=candidate with{Tokens=tokens.Deserialize<TerminalTokens>(PaymentJson.Options)}; await persist(connection);
         TerminalIdentity status=await GetStatus(token); connection=connection with{Identity=status}; await persist(connection);
         return connection;
     }
@@ -146,8 +146,8 @@ public sealed class KaspiSmartPosAdapter : IPaymentTerminalAdapter, IDisposable
     {
         PaymentJson.Amount(amountMinor);
         // Minor units become whole tenge: 150000 is sent as 1500.
-        Dictionary<string,string> q=new(){["amount"]=(amountMinor/100).ToString(CultureInfo.InvariantCulture)};
-        return Result(await Request("payment",q,true,token));
+        Dictionary<string,string> query=new(){["amount"]=(amountMinor/100).ToString(CultureInfo.InvariantCulture)};
+        return Result(await Request("payment",query,true,token));
     }
     public async Task<TerminalResult> GetPaymentStatus(string processId, CancellationToken token)
     { await GetStatus(token); return Result(await Request("status",new(){["processId"]=processId},true,token)); }

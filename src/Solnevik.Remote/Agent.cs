@@ -92,9 +92,9 @@ public sealed class Agent
             lastInventoryTry = time.GetUtcNow();
             // Collecting inventory is limited to 60 s, independent of the stop token.
             using var limit = CancellationTokenSource.CreateLinkedTokenSource(stop); limit.CancelAfter(TimeSpan.FromSeconds(60));
-            var inv = await jobExecutor.Inventory(limit.Token);
-            var i = 0;
-            await api.Inventory(device.Token, (JsonObject)Redactor.MaskJson(inv, device.Token, ref i), stop);
+            var inventory = await jobExecutor.Inventory(limit.Token);
+            var replaced = 0;
+            await api.Inventory(device.Token, (JsonObject)Redactor.MaskJson(inventory, device.Token, ref replaced), stop);
             localLog.Write("inventory.sent", null);
         }
         else if (time.GetUtcNow() - asked < QuickEmptyAnswer) await Pause(QuickEmptyPause, stop);
@@ -120,14 +120,14 @@ public sealed class Agent
         {
             while (!watching.IsCancellationRequested)
             {
-                try { var p = await api.Poll(device.Token, agentIdentity, job.Id, watching.Token); LastContact = time.GetUtcNow(); if (p.Cancel == true) { cancelledByServer = true; run.Cancel(); break; } }
+                try { var answer = await api.Poll(device.Token, agentIdentity, job.Id, watching.Token); LastContact = time.GetUtcNow(); if (answer.Cancel == true) { cancelledByServer = true; run.Cancel(); break; } }
                 catch (OperationCanceledException) when (watching.IsCancellationRequested) { break; } catch (ApiException error) when (error.Revoked) { cancelledByServer = true; run.Cancel(); break; }
                 catch (Exception) { try { await Task.Delay(TimeSpan.FromSeconds(5), time, watching.Token); } catch (OperationCanceledException) { break; } }
             }
         });
         // The filter on stop lets a shutdown cancellation escape uncaught, so no result is
         // recorded for a job interrupted by the agent stopping.
-        try { var output = await jobExecutor.Run(check, run.Token); var i = 0; var masked = Redactor.MaskJson(output, device.Token, ref i); result = new ResultDto("succeeded", masked, null); }
+        try { var output = await jobExecutor.Run(check, run.Token); var replaced = 0; var masked = Redactor.MaskJson(output, device.Token, ref replaced); result = new ResultDto("succeeded", masked, null); }
         catch (OperationCanceledException) when (!stop.IsCancellationRequested) { result = new ResultDto(check.Risk == "read" || cancelledByServer ? "failed" : "unknown", null, cancelledByServer ? "Отменено" : $"Не уложилось в {job.RunSeconds} с" + (check.Risk == "read" ? "" : ": исход неизвестен, проверьте состояние")); }
         catch (OperationFailed error) { result = new ResultDto("failed", null, Redactor.Mask(error.Message,device.Token).Item1); }
         catch (Exception error) when (!stop.IsCancellationRequested) { result = new ResultDto(check.Risk == "read" ? "failed" : "unknown", null, Redactor.Mask(error.GetType().Name + ": " + error.Message, device.Token).Item1); }

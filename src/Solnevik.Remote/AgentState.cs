@@ -117,12 +117,12 @@ public sealed class AgentState
     {
         // A unique temp name plus CreateNew keeps concurrent writers from sharing a temp file.
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        using (var f = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
-            f.Write(bytes);
+            stream.Write(bytes);
             // Flushed to disk before the rename, so after a crash the target holds either the old
             // or the full new content.
-            f.Flush(true);
+            stream.Flush(true);
         }
         // The replacing move swaps the file in one step; readers never see a partial write.
         File.Move(temp, path, true);

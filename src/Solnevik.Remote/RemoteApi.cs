@@ -34,15 +34,15 @@ public sealed class RemoteApi
     /// trailing slash so relative paths resolve from the root.
     public static Uri CheckServer(string text)
     {
-        if (!Uri.TryCreate(text.Trim(), UriKind.Absolute, out var u)
-            || !string.IsNullOrEmpty(u.UserInfo) || u.Query.Length > 0)
+        if (!Uri.TryCreate(text.Trim(), UriKind.Absolute, out var uri)
+            || !string.IsNullOrEmpty(uri.UserInfo) || uri.Query.Length > 0)
             throw new ArgumentException("Адрес сервера Solnevik неверен");
         // Loopback is judged on the parsed host, so plain HTTP is allowed only for a local
         // listener.
-        bool loopback = u.IsLoopback;
-        if (u.Scheme != Uri.UriSchemeHttps && !(loopback && u.Scheme == Uri.UriSchemeHttp))
+        bool loopback = uri.IsLoopback;
+        if (uri.Scheme != Uri.UriSchemeHttps && !(loopback && uri.Scheme == Uri.UriSchemeHttp))
             throw new ArgumentException("Сервер Solnevik — только HTTPS");
-        return new Uri(u.GetLeftPart(UriPartial.Authority) + "/");
+        return new Uri(uri.GetLeftPart(UriPartial.Authority) + "/");
     }
 
     private async Task<T> Send<T>(HttpMethod method, string path, string bearer, object? body, TimeSpan timeout, CancellationToken cancel)

@@ -123,12 +123,12 @@ public static partial class ScaleExchange
 	{
 		// Comparing against the formatted address rejects any spelling that does not round-trip,
 		// so only the plain dotted form is accepted.
-		if (!IPAddress.TryParse(value, out var a) || a.AddressFamily!=AddressFamily.InterNetwork || a.ToString()!=value)
+		if (!IPAddress.TryParse(value, out var address) || address.AddressFamily!=AddressFamily.InterNetwork || address.ToString()!=value)
 			return false;
-		var b=a.GetAddressBytes();
+		var octets=address.GetAddressBytes();
 		// Only private IPv4 ranges are allowed, plus link-local addresses whose third octet is 1
 		// to 254.
-		return b[0] == 10 || b[0] == 172 && b[1] >= 16 && b[1] <= 31 || b[0] == 192 && b[1] == 168 || b[0] == 169 && b[1] == 254 && b[2]>0 && b[2] < 255;
+		return octets[0] == 10 || octets[0] == 172 && octets[1] >= 16 && octets[1] <= 31 || octets[0] == 192 && octets[1] == 168 || octets[0] == 169 && octets[1] == 254 && octets[2]>0 && octets[2] < 255;
 	}
 	/// <summary>
 	/// NumberStyles.None rejects signs, spaces and decimals, and a missing key parses "" and
