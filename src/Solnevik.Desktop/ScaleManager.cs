@@ -187,11 +187,11 @@ internal static class ScaleNetworkDiscovery
                 try
                 {
                     var network = ScaleNetworkAccess.Route(address, networks);
-                    var sent = await ScaleDiscovery.ProbeDetailed(new(System.Net.IPAddress.Parse(address), 5001),
+                    var probe = await ScaleDiscovery.ProbeDetailed(new(System.Net.IPAddress.Parse(address), 5001),
                         cancellation, System.Net.IPAddress.Parse(network.Address));
-                    string stored = sent.SocketError ?? sent.Outcome;
-                    outcomes.AddOrUpdate(stored, 1, (_, count) => count + 1);
-                    return sent.Outcome == "reply";
+                    string outcome = probe.SocketError ?? probe.Outcome;
+                    outcomes.AddOrUpdate(outcome, 1, (_, count) => count + 1);
+                    return probe.Outcome == "reply";
                 }
                 catch (ScaleNetworkException e)
                 {

@@ -127,7 +127,7 @@ public sealed class KaspiSmartPosAdapter : IPaymentTerminalAdapter, IDisposable
         // survive a failure there.
         JsonElement tokens=await Request("register",new(){["name"]=candidate.CashierName},false,token);
         connection=candidate with{Tokens=tokens.Deserialize<TerminalTokens>(PaymentJson.Options)}; await persist(connection);
-        TerminalIdentity status=await GetStatus(token); connection=connection with{Identity=status}; await persist(connection);
+        TerminalIdentity identity=await GetStatus(token); connection=connection with{Identity=identity}; await persist(connection);
         return connection;
     }
     public async Task<TerminalIdentity> GetStatus(CancellationToken token)

@@ -95,7 +95,7 @@ internal static class Native
 
     #endregion
 
-    #region Policy store
+    #region Data protection (DPAPI)
 
     [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool CryptProtectData(

@@ -49,7 +49,7 @@ internal static class WeightSessionServer
                     try
                     {
                         if (device is null || opened is null || opened.Address != request.Address
-                            || opened.HardwareAddress != request.HardwareAddress || opened.Context != request.Context)
+                            || opened.HardwareAddress != request.HardwareAddress || opened.Scope != request.Scope)
                         {
                             device?.Dispose(); device = null;
                             device = open(request); opened = request;
